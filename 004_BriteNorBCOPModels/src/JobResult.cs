@@ -1,0 +1,69 @@
+using BriteNor.BCOP.Services.Jobs;
+
+namespace BriteNor.BCOP.Models;
+
+/// <summary>
+/// Defines the various statuses for a job 
+/// </summary>
+public enum JobResultType
+{
+    /// <summary>
+    /// PENDING is zero, so a ResultType that is never assigned reads as PENDING.
+    /// </summary>
+    PENDING = 0,
+    /// <summary>
+    /// Each status has an explicit number, so adding or reordering members leaves the stored value
+    /// of an existing status unchanged.
+    /// </summary>
+    STARTED = 1,
+    FINISHED = 2,
+    FAILED = 3,
+    WARNING = 4,
+    CANCELLED = 5
+}
+
+/// <summary>
+/// Defines the result of a job
+/// </summary> 
+public record JobResult
+{
+    /// <summary>
+    /// The Time and Date the job started.
+    /// </summary>
+    public DateTimeOffset StartDate { get; set; } = DateTimeOffset.Now;
+
+    /// <summary>
+    /// The Time and Date the job Finished.
+    /// </summary>
+    public DateTimeOffset FinishDate { get; set; }
+
+    /// <summary>
+    /// The corresponding Operation's phase 
+    /// </summary> 
+    public JobExecutionPhase Phase { get; set; } = JobExecutionPhase.Execution;
+
+    /// <summary>
+    /// The Results of the job, will be either PENDING, STARTED, FINISHED, WARNING, FAILED or CANCELLED
+    /// </summary> 
+    public JobResultType ResultType { get; set; }
+
+    /// <summary>
+    /// A message, success or error detailing the results of the job.
+    /// </summary> 
+    public string Message { get; set; } = string.Empty;
+
+    /// <summary>
+    /// The length of the job run in milliseconds
+    /// </summary>
+    public double RunLengthMS => ( FinishDate - StartDate ).TotalMilliseconds;
+
+    /// <summary>
+    /// The log output from the job run
+    /// </summary> 
+    public LogEntries LogEntries { get; init; } = new LogEntries();
+
+    /// <summary>
+    /// The files attached to the job result.
+    /// </summary>
+    public FileTransfers Attachments { get; init; } = new FileTransfers();
+}

@@ -1,0 +1,27 @@
+using System.Reflection;
+using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
+
+namespace BriteNor.BCOP.Models.Json;
+
+/// <summary>
+/// Moves properties declared on base types ahead of those declared on the requested type itself.
+/// </summary>
+public class BaseFirstResolver : DefaultJsonTypeInfoResolver
+{
+    public override JsonTypeInfo GetTypeInfo(Type type, JsonSerializerOptions options)
+    {
+        JsonTypeInfo jsonTypeInfo = base.GetTypeInfo(type, options);
+        if(jsonTypeInfo.Kind == JsonTypeInfoKind.Object)
+        {
+            foreach (JsonPropertyInfo properties in jsonTypeInfo.Properties)
+            {
+                Type? declarationType = (properties.AttributeProvider as MemberInfo)?.DeclaringType;
+                // Own properties get +100 to their Order, so with default order 0, inherited ones
+                // serialize first.
+                properties.Order = properties.Order + (type == declarationType ? 100 : 0);
+            }
+        }
+        return jsonTypeInfo;
+    }
+}

@@ -1,0 +1,12 @@
+namespace BriteNor.BCOP.Update;
+
+/// <summary>
+/// Kinds of packages an update can contain.
+/// </summary>
+public enum PackageType
+{
+    Base,
+    Updater,
+    Plugin,
+    Tool
+}
