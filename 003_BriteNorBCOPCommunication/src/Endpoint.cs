@@ -25,4 +25,5 @@ public enum Endpoint {
 	ToolServices_CheckConnection = 0x80, // 128
 	ToolServices_UploadLicense,          // 129 
 	ToolServices_UploadApp,              // 130
+	ToolServices_UploadAppEx,            // 131
 }

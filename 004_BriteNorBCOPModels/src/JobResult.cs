@@ -3,26 +3,6 @@ using BriteNor.BCOP.Services.Jobs;
 namespace BriteNor.BCOP.Models;
 
 /// <summary>
-/// Defines the various statuses for a job 
-/// </summary>
-public enum JobResultType
-{
-    /// <summary>
-    /// PENDING is zero, so a ResultType that is never assigned reads as PENDING.
-    /// </summary>
-    PENDING = 0,
-    /// <summary>
-    /// Each status has an explicit number, so adding or reordering members leaves the stored value
-    /// of an existing status unchanged.
-    /// </summary>
-    STARTED = 1,
-    FINISHED = 2,
-    FAILED = 3,
-    WARNING = 4,
-    CANCELLED = 5
-}
-
-/// <summary>
 /// Defines the result of a job
 /// </summary> 
 public record JobResult
@@ -43,7 +23,7 @@ public record JobResult
     public JobExecutionPhase Phase { get; set; } = JobExecutionPhase.Execution;
 
     /// <summary>
-    /// The Results of the job, will be either PENDING, STARTED, FINISHED, WARNING, FAILED or CANCELLED
+    /// The Results of the job, will be either Pending, Success or Error
     /// </summary> 
     public JobResultType ResultType { get; set; }
 

@@ -8,4 +8,6 @@ public enum JobResultType
     Unknown = 0,
     Completed = 1,
     Error = 2,
+    Pending = 3,
+    Success = 4,
 }

@@ -11,4 +11,5 @@ public enum NavAppSyncState
     Added = 2,
     NotSynced = 3,
     Synced = 4,
+    None = 5,
 }

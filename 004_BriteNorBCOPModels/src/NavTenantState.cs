@@ -24,4 +24,6 @@ public enum NavTenantState
     OperationalTenantDataMoveInProgress = 14,
     OperationalTenantRemoveInProgress = 15,
     OperationalTenantRemoveFailed = 16,
+    Pending = 17,
+    Active = 18,
 }

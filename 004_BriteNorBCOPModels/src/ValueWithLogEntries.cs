@@ -50,6 +50,6 @@ public class ValueWithLogEntries<TValue>
 
 public static class ValueWithLogEntries
 {
-    public static ValueWithLogEntries<TValue> Wrap<TValue>(TValue value, LogEntries logEntries)
+    public static ValueWithLogEntries<TValue> Wrap<TValue>(this TValue value, LogEntries logEntries)
         => ValueWithLogEntries<TValue>.Wrap(value, logEntries);
 }

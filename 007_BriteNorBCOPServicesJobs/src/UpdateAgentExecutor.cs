@@ -1,6 +1,5 @@
 using BriteNor.BCOP.Services.Jobs.UpdateAgent;
 using BriteNor.BCOP.Services.WindowsServices;
-using BriteNor.BCOP.Services.WindowsServices.BCOPAgent;
 using BriteNor.BCOP.Update;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -146,7 +145,7 @@ public class UpdateAgentExecutor : IJobExecutor
                 AgentTaskId = jobDetails.AgentTaskId,
                 JobReferenceNo = jobDetails.JobReferenceNo,
 
-                CallerType = CallerType.User,
+                CallerType = CallerType.Executable,
                 CallerName = Process.GetCurrentProcess().MainModule?.FileName ?? "",
                 RestartApp = true,
 

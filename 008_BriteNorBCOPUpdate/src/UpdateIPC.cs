@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using System.Text;
 using System.Text.Json;
+using TimeoutException = System.TimeoutException;
 
 namespace BriteNor.BCOP.Update;
 

@@ -2,6 +2,7 @@ using System.CommandLine;
 using System.CommandLine.Builder;
 using System.CommandLine.Hosting;
 using System.CommandLine.Invocation;
+using System.CommandLine.Parsing;
 using BriteNor.BCOP.Agent.InfoProviders;
 using BriteNor.BCOP.Agent.Workers;
 using BriteNor.BCOP.Common.InfoProviders;

@@ -1,8 +1,6 @@
 using BriteNor.BCOP.Models.Json;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json.Serialization;
-using static BriteNor.BCOP.Communication.Operations.UpdateJobChanges;
-using static BriteNor.BCOP.Communication.ValidationAndSanitization.SanitizationExtensions;
 
 
 namespace BriteNor.BCOP.Communication.Operations;

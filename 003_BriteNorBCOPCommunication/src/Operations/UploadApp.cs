@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using PluginVersionInfo = BriteNor.BCOP.Models.PluginVersionInfo;
 
 namespace BriteNor.BCOP.Communication.Operations
 {

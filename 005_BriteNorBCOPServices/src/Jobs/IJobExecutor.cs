@@ -26,14 +26,14 @@ namespace BriteNor.BCOP.Services.Jobs
         /// Default interface methods: an executor that does not override them reports no log
         /// entries and no attachments.
         /// </summary>
-        public async Task<LogEntries> GetExecutionLogEntries(bool errorsHaveOccurred, CancellationToken cancellationToken)
+        public async Task<LogEntries> GetExecutionLogEntries(bool includeErrorLog, CancellationToken cancellationToken)
         {
             return await Task.FromResult(LogEntries.Empty);
         }
         /// <summary>
         /// Both defaults ignore the error flag and the token and complete synchronously.
         /// </summary>
-        public async Task<FileTransfers> GetExecutionOutputAttachments (bool errorsHaveOccurred, CancellationToken cancellationToken)
+        public async Task<FileTransfers> GetExecutionOutputAttachments (bool includeErrorLog, CancellationToken cancellationToken)
         {
             return await Task.FromResult(FileTransfers.Empty);
         }

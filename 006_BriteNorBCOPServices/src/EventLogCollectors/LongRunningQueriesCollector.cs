@@ -17,6 +17,8 @@ public partial class LongRunningQueriesCollector(ILogger<LongRunningQueriesColle
 {
     public DateTimeOffset? LastChecked { get; private set; }
 
+    public bool IsInitialized => LastChecked.HasValue;
+
     public void InitCollection(DateTimeOffset lastChecked)
     {
         SetLastChecked(lastChecked);

@@ -27,6 +27,15 @@ internal partial class PluginLoadContext : AssemblyLoadContext
     private readonly AssemblyDependencyResolver resolver;
 
     /// <summary>
+    /// Resolves the plugin's dependencies through the .deps.json beside the plugin at
+    /// <paramref name="pluginPath"/>.
+    /// </summary>
+    public PluginLoadContext(string pluginPath)
+    {
+        this.resolver = new AssemblyDependencyResolver(pluginPath);
+    }
+
+    /// <summary>
     /// Returning null hands the request to the default context, so the host's copy is used.
     /// </summary>
     protected override Assembly? Load(AssemblyName assemblyName)

@@ -8,6 +8,12 @@ namespace BriteNor.BCOP.Services.Powershell
 	internal class InstanceScanStepException : Exception
 	{
 		public string StepDescription { get; }
+
+		public InstanceScanStepException(Exception innerException, string stepDescription)
+			: base($"Error retrieving {stepDescription}: {innerException.Message}", innerException)
+		{
+			StepDescription = stepDescription;
+		}
 	}
 
 	internal class NoCmdletSupportException : Exception

@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.XPath;
 using BriteNor.BCOP.Models;
+using BriteNor.BCOP.Models.ExtensionMethods;
 using BriteNor.BCOP.Services.Extensions;
 using BriteNor.Reflection;
 using Microsoft.Extensions.Logging;
@@ -26,6 +27,13 @@ namespace BriteNor.BCOP.Services.Powershell
 		private PowershellRunnerCore runner;
 
 		public LogEntries Log { get; set; }
+
+		public PowershellRunner(ILogger<PowershellRunner> logger, PowershellRunnerCore runner)
+		{
+			this.logger = logger;
+			this.runner = runner;
+			Log = new LogEntries();
+		}
 
 		public Version PlatformVersion => runner.PlatformVersion;
 		public string PlatformPath => runner.PlatformPath;

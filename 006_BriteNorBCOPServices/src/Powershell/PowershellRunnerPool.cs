@@ -1,4 +1,3 @@
-using BriteNor.BCOP.Services.Powershell.Core;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;

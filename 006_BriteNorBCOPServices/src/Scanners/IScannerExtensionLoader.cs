@@ -1,5 +1,3 @@
-using BriteNor.Shared.Config;
-using BriteNor.Shared.Utils.Scanner;
 
 namespace BriteNor.BCOP.Services.Scanners;
 

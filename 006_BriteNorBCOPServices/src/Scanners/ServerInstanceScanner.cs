@@ -1,7 +1,6 @@
 #nullable enable
 
 using BriteNor.BCOP.Models;
-using BriteNor.BCOP.Models.ServerInstanceExtensions.Plugins;
 using BriteNor.BCOP.Services.Extensions;
 using BriteNor.BCOP.Services.Plugins;
 using BriteNor.BCOP.Services.Powershell;

@@ -21,6 +21,12 @@ namespace BriteNor.BCOP.Services.WindowsServices
         private readonly ILogger<WindowsServiceManager> _log;
         public string ServiceName { get; init; }
 
+        public WindowsServiceManager(ILogger<WindowsServiceManager> logger, string serviceName)
+        {
+            _log = logger;
+            ServiceName = serviceName;
+        }
+
         /// <summary>
         /// Shared by every instance and built lazily on first use; the null check has no lock, so
         /// concurrent first calls can each build one and the last assignment wins.

@@ -7,14 +7,12 @@ using System.Threading.Tasks;
 using BriteNor.BCOP.Communication;
 using BriteNor.BCOP.Communication.Operations;
 using BriteNor.BCOP.Common.InfoProviders;
-using BriteNor.BCOP.Common.Info;
 using BriteNor.BCOP.Models;
 using BriteNor.BCOP.Models.ExtensionMethods;
 using BriteNor.BCOP.Services.EventLogCollectors;
 using BriteNor.BCOP.Services.Jobs;
 using BriteNor.BCOP.Services.Plugins;
 using BriteNor.BCOP.Update;
-using BriteNor.Shared.Contracts;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 

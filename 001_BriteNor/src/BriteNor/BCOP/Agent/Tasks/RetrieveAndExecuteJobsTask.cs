@@ -1,4 +1,3 @@
-using BriteNor.BCOP.Agent.WorkerServices;
 using BriteNor.BCOP.Agent.Tasks.Exceptions;
 using BriteNor.BCOP.Communication.Operations;
 using BriteNor.BCOP.Models;

@@ -7,5 +7,9 @@ public enum JobExecutionPhase
 {
     Initialization,
     Preparation,
-    Execution
+    Execution,
+    NotStarted,
+    PreparingFiles,
+    Executing,
+    Completing
 }
