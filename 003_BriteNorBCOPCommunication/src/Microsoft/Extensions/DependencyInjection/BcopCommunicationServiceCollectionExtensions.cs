@@ -18,7 +18,7 @@ public static class BcopCommunicationServiceCollectionExtensions
         // Singletons: one client, with its CompanyId, headers and active server, is shared by
         // every consumer. Initialization and failover therefore apply process-wide.
         services.AddSingleton<IODataClient, BCODataClient>();
-        services.AddSingleton<IODataOperationFactory, BcopOperationFactory>();
+        services.AddSingleton<IODataOperationFactory>(provider => new BcopOperationFactory { Client = provider.GetRequiredService<IODataClient>() });
         services.AddSingleton<IPluginDataRequestor, PluginDataRequestor>();
 
         return services;
