@@ -11,40 +11,40 @@ internal class Program
     private const int MAX_CALLER_RESTART_RETRIES = 20;
     private const int RETRY_EXPONENTIAL_BACK_OFF_MULTIPLIER = 6;
 
+    // Each migration pairs a ShouldRun guard with the MigrationCode that changes the parsed
+    // appsettings.json. It only applies to tasks whose PackageIdentifier matches
+    // RelevantPackageIdentifier.
+    internal static readonly IEnumerable<SettingsMigration> SettingsMigrations = [
+        new SettingsMigration {
+            RelevantPackageIdentifier = "BCOPAgent",
+            ShouldRun = migrator => migrator.GetValueByJsonPath("$.Connection.AlternativeServer").Equals("https://bcopagent.example/", StringComparison.InvariantCultureIgnoreCase),
+            MigrationCode = migrator => migrator.GetOrCreateObjectProperty("Connection", out JsonObject? connectionObj) && connectionObj.ContainsKey("AlternativeServer") && connectionObj.Remove("AlternativeServer")
+        },
+        new SettingsMigration {
+            RelevantPackageIdentifier = "BCOPAgent",
+            ShouldRun = migrator => {
+                string currentServer = migrator.GetValueByJsonPath("$.Connection.Server");
+                return currentServer.Equals("https://180midtier.example:7148/bcop_live_bcop_180_nup", StringComparison.InvariantCultureIgnoreCase) ||
+                    currentServer.Equals("https://bcop.example:7148/bcop_live_bcop_180_nup", StringComparison.InvariantCultureIgnoreCase);
+            },
+            MigrationCode = migrator => {
+                if (!migrator.GetOrCreateObjectProperty("Connection", out JsonObject? connectionObj))
+                {
+                    return false;
+                }
+                connectionObj["Server"] = "https://bcop.example:7148/BCOP_NUP";
+                return true;
+            }
+        },
+        new SettingsMigration {
+            RelevantPackageIdentifier = "BCOPAgent",
+            ShouldRun = migrator => migrator.GetValueByJsonPath("$.Connection.Username").StartsWith("LV\\", StringComparison.InvariantCultureIgnoreCase) && !migrator.IsPluginEnabled("DeveloperTools"),
+            MigrationCode = migrator => migrator.EnablePlugin("DeveloperTools")
+        }
+    ];
+
     static void Main(string[] args)
     {
-        // Each migration pairs a ShouldRun guard with the MigrationCode that changes the parsed
-        // appsettings.json. It only applies to tasks whose PackageIdentifier matches
-        // RelevantPackageIdentifier.
-        IEnumerable<SettingsMigration> settingsMigrations = [
-            new SettingsMigration {
-                RelevantPackageIdentifier = "BCOPAgent",
-                ShouldRun = migrator => migrator.GetValueByJsonPath("$.Connection.AlternativeServer").Equals("https://bcopagent.example/", StringComparison.InvariantCultureIgnoreCase),
-                MigrationCode = migrator => migrator.GetOrCreateObjectProperty("Connection", out JsonObject? connectionObj) && connectionObj.ContainsKey("AlternativeServer") && connectionObj.Remove("AlternativeServer")
-            },
-            new SettingsMigration {
-                RelevantPackageIdentifier = "BCOPAgent",
-                ShouldRun = migrator => {
-                    string currentServer = migrator.GetValueByJsonPath("$.Connection.Server");
-                    return currentServer.Equals("https://180midtier.example:7148/bcop_live_bcop_180_nup", StringComparison.InvariantCultureIgnoreCase) ||
-                        currentServer.Equals("https://bcop.example:7148/bcop_live_bcop_180_nup", StringComparison.InvariantCultureIgnoreCase);
-                },
-                MigrationCode = migrator => {
-                    if (!migrator.GetOrCreateObjectProperty("Connection", out JsonObject? connectionObj))
-                    {
-                        return false;
-                    }
-                    connectionObj["Server"] = "https://bcop.example:7148/BCOP_NUP";
-                    return true;
-                }
-            },
-            new SettingsMigration {
-                RelevantPackageIdentifier = "BCOPAgent",
-                ShouldRun = migrator => migrator.GetValueByJsonPath("$.Connection.Username").StartsWith("LV\\", StringComparison.InvariantCultureIgnoreCase) && !migrator.IsPluginEnabled("DeveloperTools"),
-                MigrationCode = migrator => migrator.EnablePlugin("DeveloperTools")
-            }
-        ];
-
         try
         {
             // The single required argument names both the pipe that carries the UpdateDTO and the
@@ -73,7 +73,7 @@ internal class Program
                     Log($"{taskResultMessage}");
                     // Migrations run against the settings file that was just copied to the target,
                     // so they update the copied file.
-                    if (MigrateSettings(fileUpdateTask.PackageIdentifier, Path.Combine(fileUpdateTask.TargetPath, "appsettings.json"), settingsMigrations))
+                    if (MigrateSettings(fileUpdateTask.PackageIdentifier, Path.Combine(fileUpdateTask.TargetPath, "appsettings.json"), SettingsMigrations))
                     {
                         taskResultMessage += " Migrated legacy settings to newer values.";
                     }
