@@ -45,6 +45,11 @@ internal sealed class AgentRun : IDisposable
     public int Port { get; }
     public BcopServer Server { get; }
 
+    /// <summary>
+    /// Extra environment variables for the agent, such as settings overrides.
+    /// </summary>
+    public Dictionary<string, string> Settings { get; } = [];
+
     public string Output { get { lock (output) return output.ToString(); } }
 
     public static string RepositoryRoot { get; } = FindRepositoryRoot();
@@ -73,6 +78,8 @@ internal sealed class AgentRun : IDisposable
                 ["Logging__LogLevel__Default"] = "Debug",
             },
         };
+        foreach (var (name, value) in Settings)
+            startInfo.Environment[name] = value;
         foreach (var argument in arguments)
             startInfo.ArgumentList.Add(argument);
 
@@ -99,6 +106,15 @@ internal sealed class AgentRun : IDisposable
         await process!.WaitForExitAsync(timeout.Token);
         process.WaitForExit();
         return process.ExitCode;
+    }
+
+    /// <summary>
+    /// Copies a built test plugin into the agent's Plugins folder.
+    /// </summary>
+    public void AddPlugin(string projectFolder, string pluginFile, string subfolder)
+    {
+        var target = Directory.CreateDirectory(Path.Combine(AgentDirectory, "Plugins", subfolder)).FullName;
+        File.Copy(Path.Combine(BuildOutput(projectFolder), pluginFile), Path.Combine(target, pluginFile));
     }
 
     public IEnumerable<BcopServer.Report> Reports(string endpoint) => Server.Reports.Where(report => report.Endpoint == endpoint);
