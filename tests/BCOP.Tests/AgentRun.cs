@@ -141,7 +141,7 @@ internal sealed class AgentRun : IDisposable
         Directory.Delete(Root, recursive: true);
     }
 
-    private static int GetFreePort()
+    public static int GetFreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
