@@ -4,6 +4,10 @@ using System.Net.Sockets;
 using System.Text;
 using BcopServerStandIn;
 
+// The tests run one after the other, so that the agent's short shutdown timeouts (500 ms for
+// ReportAgentStopped) hold on a busy two-core machine.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BCOP.Tests;
 
 /// <summary>
@@ -12,7 +16,6 @@ namespace BCOP.Tests;
 /// </summary>
 internal sealed class AgentRun : IDisposable
 {
-    public const string Collection = "Agent program runs";
     public const string Username = "AGENT";
     public const string AccessKey = "test-access-key";
 

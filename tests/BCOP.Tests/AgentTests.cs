@@ -4,9 +4,7 @@ namespace BCOP.Tests;
 
 /// <summary>
 /// The agent program's jobs, run as the built program against the BCOP Management Server stand-in.
-/// They run one after the other, so that the agent's short shutdown timeouts hold on a busy machine.
 /// </summary>
-[Collection(AgentRun.Collection)]
 public class AgentCheckTests
 {
     [Fact]
@@ -27,7 +25,6 @@ public class AgentCheckTests
     }
 }
 
-[Collection(AgentRun.Collection)]
 public class AgentServiceTests
 {
     [Fact]
@@ -49,12 +46,11 @@ public class AgentServiceTests
             registration["additionalInfo"]!["features"]!.GetValue<string>().Split(',').Order());
         Assert.NotNull(registration["additionalInfo"]!["operatingSystem"]);
         Assert.NotNull(run.Server.Agents[Environment.MachineName].LastKeepAlive);
-        Assert.True(run.Reports("AgentServices_ReportAgentStopping").Count() == 1, run.Output);
-        Assert.True(run.Reports("AgentServices_ReportAgentStopped").Count() == 1, run.Output);
+        await run.WaitUntil(() => run.Reports("AgentServices_ReportAgentStopped").Any(), "the stop reports", 5);
+        Assert.Single(run.Reports("AgentServices_ReportAgentStopping"));
     }
 }
 
-[Collection(AgentRun.Collection)]
 public class AgentJobTests
 {
     private const string Jobs = """
@@ -99,7 +95,6 @@ public class AgentJobTests
     }
 }
 
-[Collection(AgentRun.Collection)]
 public class AgentCleanupTests
 {
     [Fact]

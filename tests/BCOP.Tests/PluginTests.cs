@@ -9,7 +9,6 @@ namespace BCOP.Tests;
 /// <summary>
 /// Plugins loaded by the agent program from its Plugins folder.
 /// </summary>
-[Collection(AgentRun.Collection)]
 public class PluginAgentTests
 {
     [Fact]
@@ -79,12 +78,15 @@ public class PluginRulesTests
         Assert.Equal("Sample.Sample", extension.FullName);
         Assert.Equal("SampleScannerExtension", extension.ScannerExtension.GetType().Name);
     }
+}
 
-    private class FixedPluginLoader(EnabledPluginInfo[] plugins) : IPluginLoader
-    {
-        public EnabledPluginInfo[] LoadedPlugins => plugins;
-        public PluginInfo[] ObsoletePlugins => [];
-        public string[] MissingPlugins => [];
-        public void LoadPlugins() { }
-    }
+/// <summary>
+/// A plugin loader that hands out the plugins a test gives it.
+/// </summary>
+internal class FixedPluginLoader(EnabledPluginInfo[] plugins) : IPluginLoader
+{
+    public EnabledPluginInfo[] LoadedPlugins => plugins;
+    public PluginInfo[] ObsoletePlugins => [];
+    public string[] MissingPlugins => [];
+    public void LoadPlugins() { }
 }

@@ -28,7 +28,7 @@ internal partial class PluginLoadContext : AssemblyLoadContext
 
     /// <summary>
     /// Resolves the plugin's dependencies through the .deps.json beside the plugin at
-    /// <paramref name="pluginPath"/>.
+    /// <paramref name="pluginPath"/>, or from the plugin's folder when it has none.
     /// </summary>
     public PluginLoadContext(string pluginPath)
     {

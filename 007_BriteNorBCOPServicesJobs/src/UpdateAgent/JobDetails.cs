@@ -14,7 +14,7 @@ internal class JobDetails
     {
         this.activeJob = activeJob;
 
-        instructions = this.activeJob.GetInstructions<UpdateInstructions>();
+        instructions = this.activeJob.HasInstructions ? this.activeJob.GetInstructions<UpdateInstructions>() : new();
     }
 
     public IActiveAgentJob ActiveJob => activeJob;
