@@ -37,7 +37,6 @@ public sealed class BcopServer : IDisposable
     public class AgentState
     {
         public required JsonObject Registration { get; set; }
-        public DateTimeOffset RegisteredAt { get; set; }
         public DateTimeOffset? LastKeepAlive { get; set; }
     }
 
@@ -169,7 +168,7 @@ public sealed class BcopServer : IDisposable
                 var machineName = MachineName(body);
                 lock (stateLock)
                 {
-                    agents[machineName] = new AgentState { Registration = (JsonObject)body.DeepClone(), RegisteredAt = DateTimeOffset.Now };
+                    agents[machineName] = new AgentState { Registration = (JsonObject)body.DeepClone() };
                     return new JsonObject
                     {
                         ["serverInfo"] = ServerInfo(),

@@ -1,7 +1,6 @@
 // Stand-in for the System.CommandLine.Hosting package, which the package registry does not serve.
 // It holds only what the agent's Program.cs calls: UseHost(Action<IHostBuilder>).
 using System.CommandLine.Builder;
-using System.CommandLine.Invocation;
 using Microsoft.Extensions.Hosting;
 
 namespace System.CommandLine.Hosting;

@@ -1,7 +1,6 @@
 using System.Net;
 using BriteNor.BCOP.Agent.Tasks;
 using BriteNor.BCOP.Agent.Workers;
-using BriteNor.BCOP.Communication.ODataClient;
 using BriteNor.BCOP.Communication.Operations;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
