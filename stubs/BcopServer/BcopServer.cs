@@ -7,6 +7,7 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
 
 namespace BcopServerStandIn;
 
@@ -32,7 +33,14 @@ public sealed class BcopServer : IDisposable
     /// <summary>
     /// A request the agent sent, with its string-encoded JSON members expanded.
     /// </summary>
-    public record Report(DateTimeOffset Received, string Endpoint, JsonObject Body);
+    public record Report(DateTimeOffset Received, string Endpoint, JsonObject Body)
+    {
+        /// <summary>
+        /// The request as it was sent, string-encoded JSON members left as strings.
+        /// </summary>
+        [JsonIgnore]
+        public JsonObject? Sent { get; init; }
+    }
 
     public class AgentState
     {
@@ -286,7 +294,7 @@ public sealed class BcopServer : IDisposable
                 : value?.DeepClone();
         }
 
-        var report = new Report(DateTimeOffset.Now, endpoint, expanded);
+        var report = new Report(DateTimeOffset.Now, endpoint, expanded) { Sent = body };
         lock (stateLock)
         {
             reports.Add(report);

@@ -1,4 +1,7 @@
+using System.IO.Pipes;
+using System.Text.Json;
 using System.Text.Json.Nodes;
+using BriteNor.BCOP.Update;
 
 namespace BCOP.Tests;
 
@@ -113,5 +116,44 @@ public class AgentCleanupTests
         Assert.Equal(0, await run.StopAsync());
 
         Assert.True(Directory.Exists(newJob));
+    }
+}
+
+public class AgentUpdateReportTests
+{
+    [Fact]
+    public async Task Start_reports_the_updaters_results_as_the_update_jobs_completion()
+    {
+        using var run = new AgentRun();
+        var report = new ReportDTO
+        {
+            AgentTaskId = 21,
+            JobReferenceNo = 210,
+            TaskResults =
+            [
+                new() { TaskPackageIdentifier = "BCOPAgent", TaskDescription = "Agent", ResultMessage = "3 files copied." },
+                new() { TaskPackageIdentifier = "Sample", TaskDescription = "Sample plugin", ResultIsError = true, ResultMessage = "Access denied." },
+            ],
+        };
+
+        // The updater serves its report on this pipe when it restarts the agent.
+        using var pipe = new NamedPipeServerStream("bcop-agent-update-results", PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        run.Start();
+        await pipe.WaitForConnectionAsync().WaitAsync(TimeSpan.FromSeconds(60));
+        pipe.Write(JsonSerializer.SerializeToUtf8Bytes(report));
+        pipe.Dispose();
+
+        await run.WaitUntil(() => run.Reports("AgentServices_MarkJobCompleted").Any(), "the update job's completion");
+        Assert.Equal(0, await run.StopAsync());
+
+        var completion = run.Reports("AgentServices_MarkJobCompleted").Single().Body;
+        Assert.Equal(21, (int)completion["jobId"]!);
+        var information = completion["jobInformation"]!;
+        Assert.Equal("Error", (string?)information["resultType"]);
+        var message = (string)information["message"]!;
+        Assert.StartsWith("Errors in agent update job 210.", message);
+        Assert.Contains("[BCOPAgent] Agent", message);
+        Assert.Contains(": Access denied.", message);
+        Assert.Equal(3, information["logEntries"]!.AsArray().Count);
     }
 }

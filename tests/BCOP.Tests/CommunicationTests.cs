@@ -161,3 +161,41 @@ public class CommunicationTests
 
     public class Ping;
 }
+
+/// <summary>
+/// The tool operations, called as a tool calls them, against the BCOP Management Server stand-in.
+/// </summary>
+public class ToolOperationTests
+{
+    [Fact]
+    public async Task A_tool_checks_the_connection_and_uploads_an_app_with_its_details()
+    {
+        using var run = new AgentRun();
+        var factory = new BcopOperationFactory
+        {
+            Client = new BCODataClient(NullLogger<BCODataClient>.Instance, Options.Create(new ConnectionOptions
+            {
+                Server = $"http://127.0.0.1:{run.Port}/BCOP",
+                Username = AgentRun.Username,
+                WebServiceAccessKey = AgentRun.AccessKey,
+            })),
+        };
+        await factory.Client.InitCompanyId(CancellationToken.None);
+
+        var connection = await factory.Create<CheckConnection>().PostAsync(new CheckConnection.Request(), CancellationToken.None);
+        await factory.Create<UploadAppEx>().PostAsync(new UploadAppEx.Request
+        {
+            AppId = "a1b2",
+            Version = new Version(1, 2, 3, 4),
+            AppFileContent = [1, 2, 3],
+            Details = new UploadAppEx.AppDetails { Name = "Sample App", Publisher = "BriteNor", MinimumPlatform = new Version(24, 0) },
+        }, CancellationToken.None);
+
+        Assert.Equal("Stand-in v9.9", connection.Value.ServerInfo.ToString());
+        Assert.Equal([1, 2, 3], File.ReadAllBytes(Path.Combine(run.Root, "server", "uploads", "a1b2_1.2.3.4.app")));
+        var details = run.Reports("ToolServices_UploadAppEx").Single().Sent!["details"]!.GetValue<string>();
+        var parsed = JsonDocument.Parse(details).RootElement;
+        Assert.Equal("Sample App", parsed.GetProperty("name").GetString());
+        Assert.Equal("24.0", parsed.GetProperty("minimumPlatform").GetString());
+    }
+}
