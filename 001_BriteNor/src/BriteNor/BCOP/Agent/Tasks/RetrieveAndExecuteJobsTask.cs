@@ -83,14 +83,17 @@ public class RetrieveAndExecuteJobsTask : WorkerBase, IWorkerTask
 
                     await ExecuteJob(job, cancellationToken);
 
-                    // The Contains/Add check and the counter increment run from concurrent job
-                    // lambdas on a shared List and int without locking.
-                    if (!string.IsNullOrEmpty(job.Instance) && !affectedInstances.Contains(job.Instance))
+                    // The jobs finish on different threads, so the shared list and counter are
+                    // updated under a lock and atomically.
+                    lock (affectedInstances)
                     {
-                        affectedInstances.Add(job.Instance);
+                        if (!string.IsNullOrEmpty(job.Instance) && !affectedInstances.Contains(job.Instance))
+                        {
+                            affectedInstances.Add(job.Instance);
+                        }
                     }
 
-                    jobsProcessed++;
+                    Interlocked.Increment(ref jobsProcessed);
                 }));
 
                 await ScanAffectedServerInstances(affectedInstances.ToArray(), cancellationToken);
@@ -171,11 +174,11 @@ public class RetrieveAndExecuteJobsTask : WorkerBase, IWorkerTask
 
                 jobResult = new JobResult { Phase = JobExecutionPhase.Executing };
 
-                // This runs as an async void lambda, so the executor cannot await it, and any
-                // exception thrown inside it is not caught by the surrounding try. The report task
-                // is added to the list only after the log entries have been fetched, so the final
-                // WhenAll may not include it.
-                Action<string> updateReportMessage = async message =>
+                // The report task is added to the list at once, so the final WhenAll waits for it,
+                // and a failure inside it is logged instead of escaping.
+                Action<string> updateReportMessage = message => backgroundCommunication.Add(ExecuteGuardedAsyncCode(
+                    actionDescription: "reporting job progress",
+                    code: async () =>
                 {
                     var intermediateJobResult = new JobResult
                     {
@@ -187,8 +190,8 @@ public class RetrieveAndExecuteJobsTask : WorkerBase, IWorkerTask
                     };
 
                     // Enqueue report operation, because reporting must not delay the next execution step.
-                    backgroundCommunication.Add(ReportJobOutput(job, intermediateJobResult, message, cancellationToken));
-                };
+                    await ReportJobOutput(job, intermediateJobResult, message, cancellationToken);
+                }));
 
                 jobResult.Message = await jobExecutor.Execute(jobFiles, updateReportMessage, cancellationToken);
                 // Failures while collecting logs or attachments are added to the message text
@@ -203,9 +206,9 @@ public class RetrieveAndExecuteJobsTask : WorkerBase, IWorkerTask
 
             jobResult.ResultType = JobResultType.Success;
             jobResult.FinishDate = DateTimeOffset.Now;
-            // Only the text before the first blank line goes into the log entry. This fails if
-            // Message is null, for example when no executor was created.
-            jobResult.LogEntries.AddInfo(logPrefix + jobResult.Message!.Split("\n\n", 2)[0], job.Instance);
+            // Only the text before the first blank line goes into the log entry. Without an
+            // executor, Message is null and the entry holds the prefix alone.
+            jobResult.LogEntries.AddInfo(logPrefix + jobResult.Message?.Split("\n\n", 2)[0], job.Instance);
             //^^ ...with just the first line of the text
         }
         catch (Exception ex)
