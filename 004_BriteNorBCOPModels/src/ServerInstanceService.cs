@@ -33,7 +33,7 @@ public partial record ServerInstanceService
     /// "C:\Srv\Server.exe" $Inst gives Path C:\Srv\Server.exe, Directory C:\Srv, Executable
     /// Server.exe and InstanceArgument $Inst.
     /// </summary>
-    [GeneratedRegex(@"^""?(?<path>(?<directory>.*)\\(?<executable>[^\\]+\.exe))""?(\s(?<instanceArgument>\$?\S+))?(\s+(/?config\s+)?""?(?<configFile>.*)""?)?$")]
+    [GeneratedRegex(@"^""?(?<path>(?<directory>.*)\\(?<executable>[^\\]+\.exe))""?(\s(?<instanceArgument>\$?\S+))?(\s+(/?config\s+)?""?(?<configFile>.*?)""?)?$")]
     private static partial Regex GetBcImagePathRegex();
 
     private void SetAndParseNewImagePath(string newPath)

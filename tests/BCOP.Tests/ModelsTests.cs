@@ -174,6 +174,15 @@ public class ModelsTests
         Assert.Equal(@"SQL01\BC", Instance().DatabaseServer);
     }
 
+    [Fact]
+    public void A_service_image_path_yields_its_parts_and_a_quoted_config_file_without_quotes()
+    {
+        var service = new ServerInstanceService { ImagePath = @"""C:\Srv\Server.exe"" $BC /config ""C:\Srv\BC.config""" };
+
+        Assert.Equal((@"C:\Srv\Server.exe", @"C:\Srv", "Server.exe", "$BC", @"C:\Srv\BC.config"),
+            (service.Path, service.Directory, service.Executable, service.InstanceArgument, service.ConfigFile));
+    }
+
     [Theory]
     [InlineData(26, 3, 4, 0, false, "26h  3′  4″")]
     [InlineData(0, 5, 7, 0, false, "5′  7″")]
