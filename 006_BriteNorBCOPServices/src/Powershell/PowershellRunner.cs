@@ -353,7 +353,7 @@ namespace BriteNor.BCOP.Services.Powershell
 			var key = psobject.Properties["key"]?.Value as string;
 
 			if (key != null)
-				config.Add(key, valueProperty.Value as string ?? "");
+				config.Add(key, valueProperty?.Value as string ?? "");
 		}
 
 		/// <summary>

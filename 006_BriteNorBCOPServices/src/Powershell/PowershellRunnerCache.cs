@@ -30,5 +30,10 @@ namespace BriteNor.BCOP.Services.Powershell
             // Throws if a runner for this version has already been added; call GetRunner first.
             runners.Add(platformVersion, runner);
         }
+
+        public void RemoveRunner(Version platformVersion)
+        {
+            runners.Remove(platformVersion);
+        }
     }
 }

@@ -6,6 +6,7 @@ using Microsoft.PowerShell;
 using System.Diagnostics.CodeAnalysis;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 
@@ -66,8 +67,16 @@ namespace BriteNor.BCOP.Services.Powershell
 			if (runner.UseRemoting)
 			{
 				// The name is the base that GetReplacementSessionName later extends with
-				// "-replace".
-				await runner.OpenPowershellRemotingSession($"BCOP-BC{platformVersion}");
+				// "-replace". No runner is returned on failure, so the runspace is disposed here.
+				try
+				{
+					await runner.OpenPowershellRemotingSession($"BCOP-BC{platformVersion}");
+				}
+				catch
+				{
+					runspace.Dispose();
+					throw;
+				}
 			}
 			return runner;
 		}
@@ -200,9 +209,18 @@ namespace BriteNor.BCOP.Services.Powershell
 					// that final rethrow.
 					retry = !retry; // meaning, retry once only
 					if (!retry)
+					{
+						powershell.Dispose();
 						throw;
+					}
+				}
+				catch
+				{
+					powershell.Dispose();
+					throw;
 				}
 			} while (retry);
+			powershell.Dispose();
 
 			localResult = PowershellResult.FromPowershellResult(result, logEntries);
 
@@ -296,6 +314,7 @@ namespace BriteNor.BCOP.Services.Powershell
 				{
 					logger.LogWarning("Error while enabling PS Remoting: {Message}", e.Message);
 				}
+				ps.Dispose();
 				ps = CreateNewPSSessionPowershell(name);
 				results = await ps.InvokeAsync();
 			}
@@ -309,7 +328,7 @@ namespace BriteNor.BCOP.Services.Powershell
 				{
 					foreach (var error in ps.Streams.Error)
 					{
-						if (!string.IsNullOrEmpty(error.ErrorDetails.Message))
+						if (!string.IsNullOrEmpty(error.ErrorDetails?.Message))
 						{
 							errorMessages.Add(error.ErrorDetails.Message);
 						}
@@ -319,12 +338,14 @@ namespace BriteNor.BCOP.Services.Powershell
 						}
 					}
 				}
+				ps.Dispose();
 				if (errorMessages.Count > 0)
 				{
 					throw new Exception($"Unable to setup Powershell Remoting Session to {Strategy.RemotingType}: {string.Join(", ", errorMessages)}");
 				}
 				throw new Exception($"Unable to setup Powershell Remoting Session to {Strategy.RemotingType}");
 			}
+			ps.Dispose();
 
 			// This must be set before the two steps below, because both check it for null and
 			// target this session.
@@ -361,7 +382,8 @@ namespace BriteNor.BCOP.Services.Powershell
 		private async Task EnablePowershellRemoting()
 		{
 			// we need an elevated powershell for Enable-PSRemoting, this assumes it's available
-			await CreatePowershell()
+			using var powershell = CreatePowershell();
+			await powershell
 				.AddCommand("Enable-PSRemoting")
 				.AddParameter("Force", true)
 				.AddParameter("SkipNetworkProfileCheck", true) // some Windows users fail to respond to this
@@ -433,7 +455,7 @@ namespace BriteNor.BCOP.Services.Powershell
 			if (RemotePsSession == null)
 				throw new Exception("Cannot set environment variables in a Powershell remoting session for instances that don't need remoting.");
 
-			var ps = CreatePowershell();
+			using var ps = CreatePowershell();
 			// All assignments are queued on one PowerShell and run in a single invocation. Single
 			// quotes are doubled to stay valid inside a single-quoted PowerShell string.
 			foreach (var env in environmentVariables)
@@ -509,6 +531,7 @@ namespace BriteNor.BCOP.Services.Powershell
 			GC.SuppressFinalize(this);
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public static Runspace GetGenericPowershellRunspace()
 		{
 			if (GenericPowershellRunspace == null)
@@ -529,7 +552,7 @@ namespace BriteNor.BCOP.Services.Powershell
 
 		public static async Task<PowershellResult> RunPowershellCommands(ILogger logger, string scriptBlock)
 		{
-			var powershell = PowerShell.Create(GetGenericPowershellRunspace());
+			using var powershell = PowerShell.Create(GetGenericPowershellRunspace());
 			return await InvokeScriptAsync(logger, powershell, scriptBlock, (ps, script) => ps.AddScript(script));
 		}
 

@@ -16,13 +16,11 @@ public class PowershellRunnerPool : IPowershellRunnerPool
 {
     private ILoggerFactory loggerFactory;
     private IPowershellRunnerCache runnerCache;
-    private readonly Dictionary<Version, PowershellRunner> runners;
 
     public PowershellRunnerPool(ILoggerFactory loggerFactory, IPowershellRunnerCache runnerCache)
     {
         this.loggerFactory = loggerFactory;
         this.runnerCache = runnerCache;
-        this.runners = new Dictionary<Version, PowershellRunner>();
     }
 
     /// <summary>
@@ -59,7 +57,7 @@ public class PowershellRunnerPool : IPowershellRunnerPool
 
     public async Task<IPowershellRunner> RecreatePowershellRunner(IPowershellRunner powershellRunner)
     {
-        runners.Remove(powershellRunner.PlatformVersion);
+        runnerCache.RemoveRunner(powershellRunner.PlatformVersion);
         return await GetPowershellRunner(powershellRunner.PlatformPath);
     }
 
