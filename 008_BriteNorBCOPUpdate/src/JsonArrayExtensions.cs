@@ -6,7 +6,7 @@ public static class JsonArrayExtensions
 {
     public static bool ContainsStringValue(this JsonArray array, string key)
     {
-        return array.Any(item => item?.AsValue()?.GetValue<string>() == key);
+        return array.Any(item => item is JsonValue value && value.TryGetValue(out string? text) && text == key);
     }
 
     public static bool RemoveStringValue(this JsonArray array, string key)

@@ -47,10 +47,11 @@ public static class UpdateIPC
             else if (proc.HasExited)
             {
                 // The exit code is interpreted as an HRESULT to name the failure in the exception
-                // message.
+                // message; a code that is no failure HRESULT, such as 0 or 1, names no type.
                 var hresult = proc.ExitCode;
+                proc.Dispose();
                 var exception = Marshal.GetExceptionForHR(hresult);
-                var exceptionType = exception!.GetType();
+                var exceptionType = exception?.GetType();
 
                 // A plain COMException means the code maps to no specific exception type, which is
                 // treated as a start-up failure rather than a known error.
@@ -60,11 +61,14 @@ public static class UpdateIPC
                 }
                 else
                 {
-                    throw new TimeoutException($"The {nameof(NamedPipeServerStream)} timed out waiting for a named pipe connection, but the process has exited with exit code: {proc.ExitCode} ({exceptionType.FullName})");
+                    throw new TimeoutException($"The {nameof(NamedPipeServerStream)} timed out waiting for a named pipe connection, but the process has exited with exit code: {hresult} ({exceptionType?.FullName})");
                 }
             }
             else
             {
+                // The caller never gets the process, so it is stopped and released here.
+                proc.Kill();
+                proc.Dispose();
                 throw new TimeoutException($"The {nameof(NamedPipeServerStream)} timed out waiting for a named pipe connection.");
             } 
         }
