@@ -1,5 +1,6 @@
 using System.Management.Automation;
 using BriteNor.BCOP.Models;
+using BriteNor.BCOP.Services.EventLogCollectors;
 using BriteNor.BCOP.Services.Extensions;
 using BriteNor.BCOP.Services.Jobs;
 using BriteNor.BCOP.Services.Plugins;
@@ -107,6 +108,20 @@ public class ServicesTests
         Assert.Equal(Path.Combine(job.JobWorkDirectory, "PSTranscript.txt"), job.LocalPowershellTranscriptPath);
         Assert.NotNull(new ActiveAgentJob(new AgentJob { Instructions = "null" }).GetInstructions<ChangeServiceStateExecutor.ChangeInstructions>());
         Assert.Throws<Exception>(() => new ActiveAgentJob(new AgentJob { Instructions = " " }).GetInstructions<ChangeServiceStateExecutor.ChangeInstructions>());
+    }
+
+    [Fact]
+    public void A_long_running_query_event_splits_into_details_and_a_repeated_common_key_is_appended()
+    {
+        var eventDetails = new Dictionary<string, string>();
+        var lrqDetails = new Dictionary<string, string>();
+        const string EventMessage = "Server instance: BC\r\nCategory: Sql\r\nMessage Long running SQL statement\r\n  Statement: SELECT 1\r\nCategory: Query";
+
+        var message = new LongRunningQueriesCollector(NullLogger<LongRunningQueriesCollector>.Instance).ProcessEventMessage(EventMessage, eventDetails, lrqDetails);
+
+        Assert.Equal("Long running SQL statement", message);
+        Assert.Equal(("BC", "Sql\nQuery"), (eventDetails["Server instance"], eventDetails["Category"]));
+        Assert.Equal("SELECT 1", lrqDetails["Statement"]);
     }
 }
 

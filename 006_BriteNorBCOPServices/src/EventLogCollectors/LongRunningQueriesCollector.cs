@@ -63,9 +63,11 @@ public partial class LongRunningQueriesCollector(ILogger<LongRunningQueriesColle
         }
 
         // TimeWritten is a local DateTime, so LastChecked is converted to local time before
-        // comparing. The strict ">" drops an entry written at exactly LastChecked.
+        // comparing. The strict ">" drops an entry written at exactly LastChecked, and entries
+        // written after checkConsistentFrom are left to the next pass.
         var entries = eventLog.Entries.Cast<EventLogEntry>()
                                         .Where(entry => entry.TimeWritten > LastChecked!.Value.LocalDateTime
+                                                        && entry.TimeWritten <= checkConsistentFrom.LocalDateTime
                                                         // We could add a couple more criteria here to avoid pulling
                                                         // other noise from the database, but better to leave the
                                                         // message parsing logic to just a few well defined checks.
@@ -128,7 +130,7 @@ public partial class LongRunningQueriesCollector(ILogger<LongRunningQueriesColle
     /// Unknown behavior if one or both of these assumptions are untrue.
     /// </remarks>
     /// <returns>The pure query message with details removed.</returns>
-    private string ProcessEventMessage(string eventMessage, Dictionary<string, string> eventDetails, Dictionary<string, string> lrqSpecificDetails)
+    internal string ProcessEventMessage(string eventMessage, Dictionary<string, string> eventDetails, Dictionary<string, string> lrqSpecificDetails)
     {
         // Splitting on '\n' leaves the '\r' at the end of each line. The regexes below match that
         // trailing '\r'.
@@ -166,9 +168,9 @@ public partial class LongRunningQueriesCollector(ILogger<LongRunningQueriesColle
                 Match messageMatchResult = messageMarkerLine.Match(line);
                 if (messageMatchResult.Success)
                 {
-                    if (currentKey != "")
+                    if (currentKey != "" && !eventDetails.TryAdd(currentKey, currentValue))
                     {
-                        eventDetails.Add(currentKey, currentValue);
+                        eventDetails[currentKey] += "\n" + currentValue;
                     }
                     currentKey = "";
                     currentValue = "";
@@ -226,7 +228,11 @@ public partial class LongRunningQueriesCollector(ILogger<LongRunningQueriesColle
         {
             if (!inLRQSpecificDetails)
             {
-                eventDetails.Add(currentKey, currentValue);
+                // A repeated key is appended, as it is for the key lines above.
+                if (!eventDetails.TryAdd(currentKey, currentValue))
+                {
+                    eventDetails[currentKey] += "\n" + currentValue;
+                }
             }
             else
             {
@@ -265,10 +271,11 @@ public partial class LongRunningQueriesCollector(ILogger<LongRunningQueriesColle
     /// </summary>
     private static readonly Regex messageMarkerLine = GetMessageMarkerLine();
 
-    [GeneratedRegex(@"^Message \(Message (?<partno>\d+) of (?<totalparts>\d+)\)\s(?<message>.*?)(\r|\.\.\.)$")]
+    [GeneratedRegex(@"^Message \(Message (?<partno>\d+) of (?<totalparts>\d+)\)\s(?<message>.*?)(\r|\.\.\.)$", RegexOptions.Multiline)]
     private static partial Regex GetMultiPartMessageLine();
     /// <summary>
-    /// A header of the form "Message (Message 1 of 3)" marks a message that was split into parts.
+    /// A header line of the form "Message (Message 1 of 3)", anywhere in the entry, marks a message
+    /// that was split into parts.
     /// Entries with this header are logged and skipped.
     /// </summary>
     private static readonly Regex multiPartMessageLine = GetMultiPartMessageLine();
