@@ -84,12 +84,14 @@ namespace BriteNor.BCOP.Services.Scanners
                 if (!matchBcService.Success)
                     continue;
 
-                // If the start type cannot be read, the service is not skipped; scanning goes on,
-                // and only a debug entry is logged.
+                // If the start type cannot be read, the service is not skipped; scanning goes on
+                // with an empty start type, and only a debug entry is logged.
+                var serviceStartType = "";
                 try
                 {
                     if (currentService.StartType == ServiceStartMode.Disabled)
                         continue;
+                    serviceStartType = currentService.StartType.ToString();
                 }
                 catch (Exception ex)
                 {
@@ -107,7 +109,7 @@ namespace BriteNor.BCOP.Services.Scanners
                         ServiceDisplayName = currentService.DisplayName,
                         ImagePath = GetServiceImagePath(currentService),
                         ServiceStatus = currentService.Status.ToString(),
-                        ServiceStartType = currentService.StartType.ToString(),
+                        ServiceStartType = serviceStartType,
                         IsRunning = currentService.Status == ServiceControllerStatus.Running
                     };
 
@@ -458,11 +460,14 @@ namespace BriteNor.BCOP.Services.Scanners
             // per service. An unmatched name gives an empty path.
             var query = "SELECT * FROM Win32_Service";
             using var searcher = new System.Management.ManagementObjectSearcher(query);
-            var collection = searcher.Get();
+            using var collection = searcher.Get();
             foreach (var service2 in collection)
             {
-                if ((service2["Name"] as string) == service.ServiceName)
-                    return (service2["PathName"] as string) ?? "";
+                using (service2)
+                {
+                    if ((service2["Name"] as string) == service.ServiceName)
+                        return (service2["PathName"] as string) ?? "";
+                }
             }
             return string.Empty;
         }
@@ -502,7 +507,7 @@ namespace BriteNor.BCOP.Services.Scanners
                 return null;
 
             // No full scan available yet, so scan just this instance, giving it 90 seconds.
-            var timeout = new CancellationTokenSource(90000);
+            using var timeout = new CancellationTokenSource(90000);
             // This blocks synchronously on the async scan, which runs only for this instance and
             // can stop early after 90 seconds. A partial scan never sets LastScan, so every
             // fallback call scans again.

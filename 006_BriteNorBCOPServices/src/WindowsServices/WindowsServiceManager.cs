@@ -173,8 +173,9 @@ namespace BriteNor.BCOP.Services.WindowsServices
         public ServiceControllerStatus GetServiceStatus()
         {
             // Reads through a fresh controller on each call, so the value is current and not
-            // cached.
-            return GetServiceController().Status;
+            // cached. The controller is released once its status is read.
+            using var controller = GetServiceController();
+            return controller.Status;
         }
 
         /// <summary>

@@ -39,12 +39,16 @@ namespace BriteNor.BCOP.Services.WindowsServices
         {
             // A pid can be shared by several services in one host process; only the first row is
             // used.
-            ManagementObjectSearcher searcher = new("SELECT * FROM Win32_Service WHERE ProcessId='" + pid + "'");
-            foreach (ManagementObject queryObj in searcher.Get())
+            using ManagementObjectSearcher searcher = new("SELECT * FROM Win32_Service WHERE ProcessId='" + pid + "'");
+            using var results = searcher.Get();
+            foreach (ManagementObject queryObj in results)
             {
-                // Returns on the first result; a row whose Name is not a string throws rather than
-                // moving on.
-                return queryObj["Name"] as string ?? throw new Exception($"Can not determine Service Name for PID '{pid}'");
+                using (queryObj)
+                {
+                    // Returns on the first result; a row whose Name is not a string throws rather than
+                    // moving on.
+                    return queryObj["Name"] as string ?? throw new Exception($"Can not determine Service Name for PID '{pid}'");
+                }
             }
 
             // Reached only when the query returns no service for that pid.
