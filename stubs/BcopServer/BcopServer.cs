@@ -114,7 +114,7 @@ public sealed class BcopServer : IDisposable
             {
                 WriteJson(response, new JsonObject
                 {
-                    ["odatacontext"] = $"{request.Url?.GetLeftPart(UriPartial.Path)}/$metadata#Company",
+                    ["@odata.context"] = $"{request.Url?.GetLeftPart(UriPartial.Path)}/$metadata#Company",
                     ["value"] = JsonSerializer.SerializeToNode(settings.Companies),
                 });
                 return;
@@ -140,7 +140,7 @@ public sealed class BcopServer : IDisposable
             // Commands with a response get an envelope whose value is the JSON text of the reply.
             WriteJson(response, new JsonObject
             {
-                ["odatacontext"] = $"{request.Url?.GetLeftPart(UriPartial.Path)}/$metadata#Edm.String",
+                ["@odata.context"] = $"{request.Url?.GetLeftPart(UriPartial.Path)}/$metadata#Edm.String",
                 ["value"] = reply.ToJsonString(),
             });
         }

@@ -55,19 +55,21 @@ public class AgentTasksTests
     }
 
     [Fact]
-    public async Task TaskExecutionWorker_runs_tasks_at_their_deadlines_and_again_while_they_have_work()
+    public async Task TaskExecutionWorker_runs_tasks_at_their_deadlines_and_again_while_they_have_work_and_stops_cleanly()
     {
         using var server = new LoopbackServer(_ => (HttpStatusCode.OK, """{"value":[{"Id":"c1","Name":"Only"}]}"""));
         var services = new ServiceCollection().AddLogging().AddBcopCommunication();
         services.AddOptions<BriteNor.BCOP.Communication.Configuration.ConnectionOptions>().Configure(options => options.Server = server.Url);
-        var fast = new CountingTask(intervalMilliseconds: 100, busyRuns: 0);
+        // The fast task's fourth run lasts until the stop and then ends in OperationCanceledException.
+        var fast = new CountingTask(intervalMilliseconds: 100, busyRuns: 0, runCancelledAtStop: 4);
         var slow = new CountingTask(intervalMilliseconds: 3_600_000, busyRuns: 0);
         var busy = new CountingTask(intervalMilliseconds: 3_600_000, busyRuns: 3);
         services.AddSingleton<IWorkerTask>(fast).AddSingleton<IWorkerTask>(slow).AddSingleton<IWorkerTask>(busy);
         using var provider = services.BuildServiceProvider();
         var operationFactory = provider.GetRequiredService<IODataOperationFactory>();
         await operationFactory.Client.InitCompanyId(CancellationToken.None);
-        var worker = new TaskExecutionWorker(NullLogger<TaskExecutionWorker>.Instance, new ApplicationLifetime(NullLogger<ApplicationLifetime>.Instance), provider, operationFactory);
+        var lifetime = new ApplicationLifetime(NullLogger<ApplicationLifetime>.Instance);
+        var worker = new TaskExecutionWorker(NullLogger<TaskExecutionWorker>.Instance, lifetime, provider, operationFactory);
 
         await worker.StartAsync(CancellationToken.None);
         Assert.True(SpinWait.SpinUntil(() => fast.Runs >= 4, 10_000));
@@ -75,19 +77,23 @@ public class AgentTasksTests
 
         Assert.Equal(1, slow.Runs);
         Assert.Equal(4, busy.Runs);
+        Assert.False(lifetime.ApplicationStopping.IsCancellationRequested);
     }
 
-    private class CountingTask(uint intervalMilliseconds, int busyRuns) : WorkerBase, IWorkerTask
+    private class CountingTask(uint intervalMilliseconds, int busyRuns, int runCancelledAtStop = 0) : WorkerBase, IWorkerTask
     {
         public int Runs;
         public override uint Interval => intervalMilliseconds;
         public string Description => $"every {intervalMilliseconds} ms";
         public bool HadOngoingWork => Runs <= busyRuns;
 
-        public Task ExecuteAsync(CancellationToken cancellationToken)
+        public async Task ExecuteAsync(CancellationToken cancellationToken)
         {
-            Runs++;
-            return Task.CompletedTask;
+            if (++Runs == runCancelledAtStop)
+            {
+                await Task.Run(() => cancellationToken.WaitHandle.WaitOne());
+                cancellationToken.ThrowIfCancellationRequested();
+            }
         }
     }
 }

@@ -12,7 +12,7 @@ namespace BriteNor.BCOP.Communication.Operations;
 public class ODataEncodedJsonResponse<T>
 where T : new()
 {
-    [JsonPropertyName("odatacontext")]
+    [JsonPropertyName("@odata.context")]
     public string ODataContext { get; set; } = string.Empty;
 
     [JsonPropertyName("value")]

@@ -8,7 +8,7 @@ namespace BriteNor.BCOP.Communication.Operations;
 public class ODataResponse<T>
 where T : new()
 {
-    [JsonPropertyName("odatacontext")]
+    [JsonPropertyName("@odata.context")]
     public string ODataContext { get; set; } = string.Empty;
     [JsonPropertyName("value")]
     public T Value { get; set; } = new();

@@ -99,7 +99,7 @@ namespace BriteNor.BCOP.Agent.Workers
                     }
                 }
             }
-            catch (TaskCanceledException) when (stoppingToken.IsCancellationRequested)
+            catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
             {
                 // Expected when canceling
                 return;
