@@ -395,7 +395,8 @@ namespace BriteNor.BCOP.Services.Powershell
 			if (!UseRemoting)
 				throw new Exception("Cannot close Powershell remoting session for instances that don't need remoting.");
 
-			await CreatePowershell()
+			using var powershell = CreatePowershell();
+			await powershell
 				.AddCommand("Remove-PSSession")
 				.AddParameter("Session", RemotePsSession)
 				.InvokeAsync();
