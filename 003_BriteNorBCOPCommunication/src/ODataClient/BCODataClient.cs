@@ -232,7 +232,7 @@ public class BCODataClient : HttpClient, IODataClient
         TResponse response;
         while (true)
         {
-            var responseMessage = await DoSendAction(
+            using var responseMessage = await DoSendAction(
                 serverAddress =>
                     GetAsync($"{serverAddress}/ODataV4/{endpoint}", cancellationToken)
             );
@@ -296,7 +296,7 @@ public class BCODataClient : HttpClient, IODataClient
         {
             // Each retry sends the whole request again, with the authentication details injected
             // anew.
-            var httpResponse = await this.PostAsyncImp(endpoint, request, cancellationToken);
+            using var httpResponse = await this.PostAsyncImp(endpoint, request, cancellationToken);
 
             var stream = await httpResponse.Content.ReadAsStreamAsync(cancellationToken);
             try
@@ -346,7 +346,7 @@ public class BCODataClient : HttpClient, IODataClient
     {
         // The body is never read, so an HTML reply with a success status is accepted here without
         // the server switching of the typed overload.
-        await this.PostAsyncImp(endpoint, request, cancellationToken);
+        using var responseMessage = await this.PostAsyncImp(endpoint, request, cancellationToken);
     }
 
     private async Task<HttpResponseMessage> PostAsyncImp<TRequest>(string endpoint, TRequest request, 
@@ -480,6 +480,7 @@ public class BCODataClient : HttpClient, IODataClient
             bool rethrow = true;
             // Makes one attempt on the other server. The active server is switched only if that
             // attempt succeeds.
+            response.Dispose();
             response = await action.Invoke(GetAlternativeServerAddress());
 
             // if alternative server worked fine, switch permanently
@@ -494,6 +495,7 @@ public class BCODataClient : HttpClient, IODataClient
             catch
             {
                 // ignore
+                response.Dispose();
             }
 
             if (rethrow)

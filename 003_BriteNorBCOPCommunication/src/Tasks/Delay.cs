@@ -2,7 +2,7 @@ namespace BriteNor.BCOP.Communication.Tasks;
 
 public static class Delay
 {
-    private static readonly Random random = new();
+    private static readonly Random random = System.Random.Shared;
 
     public static Task Random(int millisecondsDelay, int maxRandomMillisecondsDifference, CancellationToken cancellationToken)
     {
