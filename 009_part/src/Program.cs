@@ -280,7 +280,7 @@ internal class Program
                     }
                     else
                     {
-                        var controller = new ServiceController(dto.CallerName);
+                        using var controller = new ServiceController(dto.CallerName);
                         controller.Start();
 
                         // Wait up to 15s.
@@ -305,12 +305,12 @@ internal class Program
                 action();
                 break;
             }
-            catch (System.TimeoutException e)
+            catch (Exception e) when (e is System.TimeoutException or System.ServiceProcess.TimeoutException)
             {
-                // Only TimeoutException is retried, up to MAX_CALLER_RESTART_RETRIES times; any
-                // other exception is logged and rethrown at once. The wait grows linearly: retry n
-                // sleeps 6·n seconds, so 6, 12 and so on up to 120 seconds. The 20 retries add up
-                // to 6·210 = 1260 seconds.
+                // Only a TimeoutException (System's or the service wait's) is retried, up to
+                // MAX_CALLER_RESTART_RETRIES times; any other exception is logged and rethrown at
+                // once. The wait grows linearly: retry n sleeps 6·n seconds, so 6, 12 and so on up
+                // to 120 seconds. The 20 retries add up to 6·210 = 1260 seconds.
                 if (retryCount == MAX_CALLER_RESTART_RETRIES)
                 {
                     Log("ERROR: " + e.Message);
