@@ -71,6 +71,7 @@ public class ServiceStopWorker : BackgroundService
             // As in the start worker, "on computer '.'" in the error message is rewritten as "on
             // this computer".
             logger.LogError("Unable to stop service {ServiceName} via Powershell: {ExceptionMessage}", agentInfo.Name, ex.Message.Replace("on computer '.'", "on this computer"));
+            Environment.ExitCode = 1;
         }
     }
 }
