@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using BriteNor.BCOP.Agent.Tasks;
 using BriteNor.BCOP.Common.InfoProviders;
 using BriteNor.BCOP.Communication.Operations;
 using BriteNor.BCOP.Models;
@@ -39,10 +38,7 @@ public class CollectLongRunningQueriesTask : WorkerBase, IWorkerTask
         LastSent = DateTimeOffset.MinValue;
     }
 
-    /// <summary>
-    /// 300_000 milliseconds is five minutes.
-    /// </summary>
-    public override uint Interval { get { return 300_000; } }
+    public override uint Interval { get { return 5 * MIN; } }
     public string Description => "Long Running Queries Check";
     public bool HadOngoingWork => false;
 

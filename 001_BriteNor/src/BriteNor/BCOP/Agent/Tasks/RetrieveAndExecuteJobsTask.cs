@@ -17,7 +17,7 @@ public class RetrieveAndExecuteJobsTask : WorkerBase, IWorkerTask
 
     private readonly IJobExecutorFactory jobExecutorFactory;
 
-    private readonly IServerInstanceScanner serverInstanceInfoProvider;
+    private readonly IServerInstanceScanner serverInstanceScanner;
 
     private const int MAX_REPORT_TO_SERVER_TRIES = 10;
 
@@ -30,13 +30,13 @@ public class RetrieveAndExecuteJobsTask : WorkerBase, IWorkerTask
         IODataOperationFactory operationFactory,
         IEnvironmentInfoProvider environmentInfo,
         IJobExecutorFactory jobExecutorFactory,
-        IServerInstanceScanner serverInstanceInfoProvider)
+        IServerInstanceScanner serverInstanceScanner)
     {
         this.logger = logger;
         this.operationFactory = operationFactory;
         this.environmentInfo = environmentInfo;
         this.jobExecutorFactory = jobExecutorFactory;
-        this.serverInstanceInfoProvider = serverInstanceInfoProvider;
+        this.serverInstanceScanner = serverInstanceScanner;
     }
 
     public override uint Interval => MIN;
@@ -109,7 +109,7 @@ public class RetrieveAndExecuteJobsTask : WorkerBase, IWorkerTask
 
             return jobsProcessed > 0;
         }
-        catch (Exception ex) when (cancellationToken.IsCancellationRequested)
+        catch when (cancellationToken.IsCancellationRequested)
         {
             // Ignore; exceptions occuring during shutdown can be safely ignored.
         }
@@ -140,7 +140,7 @@ public class RetrieveAndExecuteJobsTask : WorkerBase, IWorkerTask
             (jobExecutor, activeJob) = jobExecutorFactory.CreateJobExecutor(job);
             if (jobExecutor is not null)
             {
-                logger.LogInformation($"Job executor created for job {{JobId}} ({{JobType}})", job.GetFullReference(), job.Type);
+                logger.LogInformation("Job executor created for job {JobId} ({JobType})", job.GetFullReference(), job.Type);
 
                 jobResult = new JobResult { Phase = JobExecutionPhase.PreparingFiles };
 
@@ -306,7 +306,7 @@ public class RetrieveAndExecuteJobsTask : WorkerBase, IWorkerTask
         return string.Join(
             ", ", 
             filesDescription.Select(fileTypeCount => $"{fileTypeCount.Value} {fileTypeCount.Key}{(fileTypeCount.Value > 1 ? "s" : "")}")) 
-            + $" downloaded.";
+            + " downloaded.";
 
     }
 
@@ -393,7 +393,7 @@ public class RetrieveAndExecuteJobsTask : WorkerBase, IWorkerTask
         {
             logger.LogDebug("Start scanning affected server instances");
 
-            ServerInstanceScan serverInstanceScan = await serverInstanceInfoProvider.RunServiceInstanceScan(serverInstances, cancellationToken);
+            ServerInstanceScan serverInstanceScan = await serverInstanceScanner.RunServiceInstanceScan(serverInstances, cancellationToken);
             // A cancelled scan result is not sent to the server.
             if (cancellationToken.IsCancellationRequested)
             {

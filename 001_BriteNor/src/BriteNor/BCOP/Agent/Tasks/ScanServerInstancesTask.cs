@@ -11,18 +11,18 @@ public class ScanServerInstancesTask : WorkerBase, IWorkerTask
     private readonly ILogger<ScanServerInstancesTask> _logger;
     private readonly IODataOperationFactory _operationFactory;
     private readonly IEnvironmentInfoProvider _environmentInfo;
-    private readonly IServerInstanceScanner _serverInstanceInfoProvider;
+    private readonly IServerInstanceScanner _serverInstanceScanner;
 
     public ScanServerInstancesTask(
         ILogger<ScanServerInstancesTask> logger,
         IODataOperationFactory operationFactory,
         IEnvironmentInfoProvider environmentInfo,
-        IServerInstanceScanner serverInstanceInfoProvider)
+        IServerInstanceScanner serverInstanceScanner)
     {
         _logger = logger;
         _operationFactory = operationFactory;
         _environmentInfo = environmentInfo;
-        _serverInstanceInfoProvider = serverInstanceInfoProvider;
+        _serverInstanceScanner = serverInstanceScanner;
     }
 
     public override uint Interval => 10 * MIN;
@@ -63,7 +63,7 @@ public class ScanServerInstancesTask : WorkerBase, IWorkerTask
         {
             _logger.LogDebug("Start scanning Business Central server instances");
 
-            var serverInstanceScan = await _serverInstanceInfoProvider.RunServiceInstanceScan(cancellationToken);
+            var serverInstanceScan = await _serverInstanceScanner.RunServiceInstanceScan(cancellationToken);
             // If cancellation comes after the scan, the result is not posted.
             if (cancellationToken.IsCancellationRequested)
             {
