@@ -9,7 +9,7 @@ public class EnvironmentInfoProvider : IEnvironmentInfoProvider
     /// Start-up time is now minus milliseconds since boot; every read recomputes it, so successive
     /// values can differ by a few milliseconds.
     /// </summary>
-    public DateTimeOffset LastBoot => DateTimeOffset.Now.AddMilliseconds(-1 * Environment.TickCount64);
+    public DateTimeOffset LastBoot => DateTimeOffset.Now.AddMilliseconds(-Environment.TickCount64);
     public string Timezone => TimeZoneInfo.Local.DisplayName;
     public string OSDescription => RuntimeInformation.OSDescription;
 }
