@@ -16,7 +16,7 @@ public sealed class EndpointAttribute(Endpoint endpoint) : Attribute
     /// </summary>
     public static Endpoint GetEndpointForCommand(Type requestType)
     {
-        if ((EndpointAttribute?)Attribute.GetCustomAttribute(requestType, typeof(EndpointAttribute)) is { } operationAttribute)
+        if (Attribute.GetCustomAttribute(requestType, typeof(EndpointAttribute)) is EndpointAttribute operationAttribute)
         {
             return operationAttribute.Endpoint;
         }

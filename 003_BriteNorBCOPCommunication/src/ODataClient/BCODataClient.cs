@@ -55,8 +55,7 @@ public class BCODataClient : HttpClient, IODataClient
                 return null;
             }
 
-            var url = new Uri(ActiveServerAddress);
-            return url.Host;
+            return new Uri(ActiveServerAddress).Host;
         }
     }
 
@@ -186,7 +185,7 @@ public class BCODataClient : HttpClient, IODataClient
             var company = companies[0];
             logger.LogInformation("Use CompanyId of single defined company: {CompanyName} (ID: {CompanyId})",
                 company.Name, company.Id);
-            CompanyId = companies[0].Id;
+            CompanyId = company.Id;
         }
         else if (companies.Length == 0)
         {
@@ -390,7 +389,7 @@ public class BCODataClient : HttpClient, IODataClient
     /// <param name="callerName">Name of the method calling this operation</param>
     public async Task ExecuteOperationWithRetries(Func<Task> opExecutionCode, string actionDescription,
         CancellationToken cancellationToken, int maxTries = 7, bool throwIfUnsuccessful = false,
-        [CallerMemberName] string callerName = "ExecuteOperationWithRetries")
+        [CallerMemberName] string callerName = nameof(ExecuteOperationWithRetries))
     {
         int tries = 0;
         bool reportedToServer = false;

@@ -10,8 +10,7 @@ public interface IODataClient {
 	string ActiveServerHostname { get; }
 
 	/// <summary>
-	/// Presumably must complete before CompanyId is read; IsInitialized reports whether that has
-	/// happened.
+	/// Must complete before CompanyId is read; IsInitialized reports whether that has happened.
 	/// </summary>
 	Task InitCompanyId(CancellationToken cancellationToken);
 

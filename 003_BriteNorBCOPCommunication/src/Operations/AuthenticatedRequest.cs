@@ -9,7 +9,7 @@ namespace BriteNor.BCOP.Communication.Operations;
 /// </summary>
 public abstract record AuthenticatedRequest
 {
-    #region Properites and definitions
+    #region Properties and definitions
 
     /// <summary>
     /// Serialized as a JSON string holding the encoded details, not as a nested object, so the
@@ -25,5 +25,5 @@ public abstract record AuthenticatedRequest
         public string? AuthenticationToken { get; set; }
     }
 
-    #endregion // Properites and definitions
+    #endregion // Properties and definitions
 }

@@ -11,10 +11,9 @@ public class BcopOperationFactory : IODataOperationFactory
     /// </summary>
     public T Create<T>() where T : ODataOperation, new()
     {
-        var operation = new T
+        return new T
         {
             Client = Client
         };
-        return operation;
     }
 }

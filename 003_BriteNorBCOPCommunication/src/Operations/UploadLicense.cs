@@ -28,7 +28,7 @@ namespace BriteNor.BCOP.Communication.Operations
             }
 
             [JsonPropertyName("content")]
-            public string Base64EncodedAppFile
+            public string Base64EncodedLicenseFile
             {
                 // Decoding goes through the LicenseFileContent init, so the bytes and the base64
                 // form share one backing field. Malformed base64 throws FormatException.

@@ -1,4 +1,3 @@
-using Microsoft.Extensions.DependencyInjection;
 using BriteNor.BCOP.Communication;
 using BriteNor.BCOP.Communication.ODataClient;
 using BriteNor.BCOP.Communication.Operations;

@@ -13,7 +13,7 @@ public static class CommunicationConfigurationServiceCollectionExtensions
 		// Binds the "Connection" section; data-annotation checks run when the options are first
 		// resolved, not here at registration.
 		services.AddOptions<ConnectionOptions>()
-			.Bind(configuration.GetSection("Connection"))
+			.Bind(configuration.GetSection(ConnectionOptions.ConfigurationSectionName))
 			.ValidateDataAnnotations();
 
 		return services;
