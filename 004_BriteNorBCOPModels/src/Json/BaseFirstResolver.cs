@@ -14,12 +14,12 @@ public class BaseFirstResolver : DefaultJsonTypeInfoResolver
         JsonTypeInfo jsonTypeInfo = base.GetTypeInfo(type, options);
         if(jsonTypeInfo.Kind == JsonTypeInfoKind.Object)
         {
-            foreach (JsonPropertyInfo properties in jsonTypeInfo.Properties)
+            foreach (JsonPropertyInfo property in jsonTypeInfo.Properties)
             {
-                Type? declarationType = (properties.AttributeProvider as MemberInfo)?.DeclaringType;
+                Type? declarationType = (property.AttributeProvider as MemberInfo)?.DeclaringType;
                 // Own properties get +100 to their Order, so with default order 0, inherited ones
                 // serialize first.
-                properties.Order = properties.Order + (type == declarationType ? 100 : 0);
+                property.Order = property.Order + (type == declarationType ? 100 : 0);
             }
         }
         return jsonTypeInfo;

@@ -15,7 +15,7 @@ public class VersionJsonConverter : JsonConverter<Version?>
         
         if (string.IsNullOrEmpty(value)) return null;
         if (value == "null") return null;
-        if (value == $"\"\"") return null;
+        if (value == "\"\"") return null;
         
         // Throws for text Version cannot parse, such as a single number without a dot.
         return Version.Parse(value);
