@@ -26,16 +26,16 @@ namespace BriteNor.BCOP.Services.Jobs
         /// Default interface methods: an executor that does not override them reports no log
         /// entries and no attachments.
         /// </summary>
-        public async Task<LogEntries> GetExecutionLogEntries(bool includeErrorLog, CancellationToken cancellationToken)
+        public Task<LogEntries> GetExecutionLogEntries(bool includeErrorLog, CancellationToken cancellationToken)
         {
-            return await Task.FromResult(LogEntries.Empty);
+            return Task.FromResult(LogEntries.Empty);
         }
         /// <summary>
         /// Both defaults ignore the error flag and the token and complete synchronously.
         /// </summary>
-        public async Task<FileTransfers> GetExecutionOutputAttachments (bool includeErrorLog, CancellationToken cancellationToken)
+        public Task<FileTransfers> GetExecutionOutputAttachments (bool includeErrorLog, CancellationToken cancellationToken)
         {
-            return await Task.FromResult(FileTransfers.Empty);
+            return Task.FromResult(FileTransfers.Empty);
         }
     }
 }

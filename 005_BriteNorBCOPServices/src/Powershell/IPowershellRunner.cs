@@ -32,13 +32,13 @@ namespace BriteNor.BCOP.Services.Powershell
         /// When set, the flag tells the implementation that management API services are disabled
         /// for this service.
         /// </summary>
-        Task<ValueWithLogEntries<System.Collections.Generic.List<Tenant>>> GetTenants (ServerInstanceService service, bool managementApiServicesDisabled = false);
+        Task<ValueWithLogEntries<List<Tenant>>> GetTenants (ServerInstanceService service, bool managementApiServicesDisabled = false);
 
         Task<ValueWithLogEntries<LicenseInfo>> GetServerLicense (ServerInstanceService service);
 
         Task<ValueWithLogEntries<List<PublishedExtension>>> GetPublishedExtensions (ServerInstanceService service, IEnumerable<Tenant> tenants);
 
-        Task<ValueWithLogEntries<System.Collections.Generic.Dictionary<string, object>>> GetServerInstanceConfiguration (ServerInstanceService service);
+        Task<ValueWithLogEntries<Dictionary<string, object>>> GetServerInstanceConfiguration (ServerInstanceService service);
     }
 
     /// <summary>
