@@ -11,11 +11,7 @@ namespace BriteNor.BCOP.Services.Extensions
 
     public static string? GetStringProperty(this PSObject psobject, string propertyName)
     {
-      var prop = psobject.Properties[propertyName];
-      if (prop == null)
-        return null;
-      var val = prop.Value;
-      return val == null ? null : val.ToString();
+      return psobject.Properties[propertyName]?.Value?.ToString();
     }
 
     /// <summary>

@@ -65,7 +65,7 @@ namespace BriteNor.BCOP.Services.Extensions
     /// by their trailing text.
     /// </summary>
     internal static bool IsRemoteSessionBrokenException(this Exception ex) =>
-      ex.ExactMessage(PowerShellExtensions.NoValidOpenSessionMessage) || ex.EndsWith(SessionBrokenErrorMessageEnd) || ex.EndsWith(SessionDisconnectedErrorMessageEnd);
+      ex.ExactMessage(NoValidOpenSessionMessage) || ex.EndsWith(SessionBrokenErrorMessageEnd) || ex.EndsWith(SessionDisconnectedErrorMessageEnd);
 
     public static bool IsLicenseIssueException(this Exception ex) =>
       ex.ExactMessage(LicenseExpiredErrorMessage) || ex.ExactMessage(LicenseNoneMessage) || ex.StartsWith(LicenseUnreadableErrorMessageStart) || ex.StartsWith(LicenseCorruptMessageStart);
@@ -74,18 +74,18 @@ namespace BriteNor.BCOP.Services.Extensions
 
     public static bool IsApiOperationFailedException(this Exception ex) => ex.StartsWith(ApiOperationFailedMessageStart) || ex.StartsWith(ServiceRequestFailedMessageStart);
 
-    public static bool IsInstanceNotRunningException(this Exception ex) => PowerShellExtensions.InstanceNotRunningMessageRegEx.IsMatch(ex.Message);
+    public static bool IsInstanceNotRunningException(this Exception ex) => InstanceNotRunningMessageRegEx.IsMatch(ex.Message);
 
-    private static bool IsCommandNotRecognizedException(this Exception ex) => PowerShellExtensions.CommandNotRecognizedRegEx.IsMatch(ex.Message);
+    private static bool IsCommandNotRecognizedException(this Exception ex) => CommandNotRecognizedRegEx.IsMatch(ex.Message);
 
-    public static bool IsOperationTimeoutException(this Exception ex) => PowerShellExtensions.OperationTimeoutRegEx.IsMatch(ex.Message);
+    public static bool IsOperationTimeoutException(this Exception ex) => OperationTimeoutRegEx.IsMatch(ex.Message);
 
     [GeneratedRegex(@"The '[\w-]+' command was found in the module '[\w.]+', but the module could not be loaded due to the following error: \[Could not load file or assembly '.+?,")]
     private static partial Regex GetCommandMissingAssemblyRegEx();
 
     private static readonly Regex CommandMissingAssemblyRegEx = GetCommandMissingAssemblyRegEx();
 
-    private static bool IsCommandMissingAssemblyException(this Exception ex) => PowerShellExtensions.CommandMissingAssemblyRegEx.IsMatch(ex.Message);
+    private static bool IsCommandMissingAssemblyException(this Exception ex) => CommandMissingAssemblyRegEx.IsMatch(ex.Message);
 
     /// <summary>
     /// Missing commands or assemblies count as session issues, so the caller can treat them like a
@@ -115,7 +115,7 @@ namespace BriteNor.BCOP.Services.Extensions
     /// </summary>
     public static Exception UnwrapBuggedBridgeOutput(this Exception exception)
     {
-      Match match = PowerShellExtensions.GetBridgeUnwrapperRegex().Match(exception.Message);
+      Match match = GetBridgeUnwrapperRegex().Match(exception.Message);
       return !match.Success ? exception : new Exception(match.Value, exception);
     }
 
@@ -184,7 +184,7 @@ namespace BriteNor.BCOP.Services.Extensions
         Exception exception = errorRecords[e.Index].Exception;
         // Trimmed before comparing, so an expired licence with surrounding whitespace is still
         // logged only at debug level.
-        if (exception.Message.Trim() == PowerShellExtensions.LicenseExpiredErrorMessage)
+        if (exception.Message.Trim() == LicenseExpiredErrorMessage)
           logger.LogDebug("{PowershellOutput}", exception.Message);
         else
           logger.LogWarning("{PowershellOutput}", exception.Message);

@@ -30,14 +30,7 @@ public class ActiveAgentJob : IActiveAgentJob
             throw new Exception($"No job instructions supplied by BCOP Management Server. Expected instructions type: {typeof(T)}");
         }
 
-        var instructions = System.Text.Json.JsonSerializer.Deserialize<T>(Job.Instructions!, JsonSerializerOptionsDefaults.BCOData);
-
-        if (instructions is null)
-        {
-            return new T();
-        }
-
-        return instructions;
+        return JsonSerializer.Deserialize<T>(Job.Instructions!, JsonSerializerOptionsDefaults.BCOData) ?? new T();
     }
 
     /// <summary>

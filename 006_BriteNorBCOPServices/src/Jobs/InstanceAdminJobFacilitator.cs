@@ -11,14 +11,14 @@ namespace BriteNor.BCOP.Services.Jobs;
 public class InstanceAdminJobFacilitator : IInstanceAdminJobFacilitator
 {
     private readonly IActiveAgentJob activeJob;
-    private readonly IServerInstanceScanner serverInstanceInfoProvider;
+    private readonly IServerInstanceScanner serverInstanceScanner;
     private readonly IPowershellRunnerPool powershellRunnerPool;
     private readonly AgentJob job;
 
-    public InstanceAdminJobFacilitator(IActiveAgentJob activeJob, IServerInstanceScanner serverInstanceInfoProvider, IPowershellRunnerPool powershellRunnerPool)
+    public InstanceAdminJobFacilitator(IActiveAgentJob activeJob, IServerInstanceScanner serverInstanceScanner, IPowershellRunnerPool powershellRunnerPool)
     {
         this.activeJob = activeJob;
-        this.serverInstanceInfoProvider = serverInstanceInfoProvider;
+        this.serverInstanceScanner = serverInstanceScanner;
         this.powershellRunnerPool = powershellRunnerPool;
         this.job = this.activeJob.Job;
     }
@@ -35,7 +35,7 @@ public class InstanceAdminJobFacilitator : IInstanceAdminJobFacilitator
         }
 
         // Throws instead of returning null, so callers can use the result directly.
-        return serverInstanceInfoProvider.GetServerInstance(job.Instance, true) ??
+        return serverInstanceScanner.GetServerInstance(job.Instance, true) ??
                throw new Exception($"{callingMethodName}: No server instance named {job.Instance} found on machine, but required by job {job.GetFullReference()} for execution.");
     }
 

@@ -8,17 +8,17 @@ namespace BriteNor.BCOP.Services.Jobs;
 /// </summary>
 public class InstanceAdminJobFacilitatorFactory : IInstanceAdminJobFacilitatorFactory
 {
-    private IServerInstanceScanner serverInstanceInfoProvider;
+    private IServerInstanceScanner serverInstanceScanner;
     private readonly IPowershellRunnerPool powershellRunnerPool;
 
-    public InstanceAdminJobFacilitatorFactory(IServerInstanceScanner serverInstanceInfoProvider, IPowershellRunnerPool powershellRunnerPool)
+    public InstanceAdminJobFacilitatorFactory(IServerInstanceScanner serverInstanceScanner, IPowershellRunnerPool powershellRunnerPool)
     {
-        this.serverInstanceInfoProvider = serverInstanceInfoProvider;
+        this.serverInstanceScanner = serverInstanceScanner;
         this.powershellRunnerPool = powershellRunnerPool;
     }
 
     public IInstanceAdminJobFacilitator CreateFacilitator(IActiveAgentJob activeJob)
     {
-        return new InstanceAdminJobFacilitator(activeJob, this.serverInstanceInfoProvider, this.powershellRunnerPool);
+        return new InstanceAdminJobFacilitator(activeJob, this.serverInstanceScanner, this.powershellRunnerPool);
     }
 }

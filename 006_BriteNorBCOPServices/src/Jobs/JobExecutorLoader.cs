@@ -50,7 +50,7 @@ internal partial class JobExecutorLoader : IJobExecutorLoader
     {
         // Executors are checked against this API version: the major must be supported and the
         // minimum must not exceed it.
-        var applicationVersion = Version.Parse("7.1");
+        var applicationVersion = Version.Parse(JobAPI.VERSION);
         Dictionary<JobType, Type> result = [];
         var assembly = namespacedAssembly.Assembly;
 

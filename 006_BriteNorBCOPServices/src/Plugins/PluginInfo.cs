@@ -37,8 +37,7 @@ public abstract class PluginInfo : IPlugin
     {
         // This is the plugin API version the host offers. Each plugin's MinimalApiVersion is
         // compared against it.
-        const string CURRENT_PLUGIN_API_VERSION = "8.0";
-        var currentPluginApiVersion = System.Version.Parse(CURRENT_PLUGIN_API_VERSION);
+        var currentPluginApiVersion = System.Version.Parse(PluginAPI.VERSION);
 
         var name = assembly.GetPluginName();
 

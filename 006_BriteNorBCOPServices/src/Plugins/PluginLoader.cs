@@ -116,7 +116,7 @@ public class PluginLoader : IPluginLoader
         // are already removed by the candidate search.
         pluginAssemblies.Distinct().ToList().ForEach(pluginAssembly =>
         {
-            var pluginAssemblyAssemblyName = pluginAssembly.Assembly.GetName().Name ?? "";
+            var assemblyName = pluginAssembly.Assembly.GetName().Name ?? "";
             PluginInfo? plugin;
 
             // Failure to read plugin details drops this assembly alone and is logged as a warning.
@@ -126,7 +126,7 @@ public class PluginLoader : IPluginLoader
             }
             catch (Exception e)
             {
-                logger.LogWarning("Errors while getting plugin details from pluginAssembly {Assembly}: {ExceptionMessage}", pluginAssemblyAssemblyName, e.Message);
+                logger.LogWarning("Errors while getting plugin details from pluginAssembly {Assembly}: {ExceptionMessage}", assemblyName, e.Message);
                 plugin = null;
             }
 
@@ -155,7 +155,7 @@ public class PluginLoader : IPluginLoader
 
         // Must run before the arrays are copied, because it moves losing versions from loaded into
         // notLoaded.
-        DisabledOlderVersionsOfDuplicatePlugins(loaded, notLoaded);
+        DisableOlderVersionsOfDuplicatePlugins(loaded, notLoaded);
 
         loadedPlugins = [.. loaded];
         obsoletePlugins = [.. obsolete];
@@ -168,7 +168,7 @@ public class PluginLoader : IPluginLoader
     /// For each plugin name loaded more than once, keeps only the highest version; all others move
     /// to notLoaded with a warning. Names are grouped case-sensitively here.
     /// </summary>
-    private void DisabledOlderVersionsOfDuplicatePlugins(List<EnabledPluginInfo> loaded, List<PluginInfo> notLoaded)
+    private void DisableOlderVersionsOfDuplicatePlugins(List<EnabledPluginInfo> loaded, List<PluginInfo> notLoaded)
     {
         // Groups are materialized by GroupBy before the loop, so removing from loaded while
         // iterating is allowed.
@@ -209,13 +209,13 @@ public class PluginLoader : IPluginLoader
             {
                 foreach (var filter in new[] { "*.plugin.dll" })
                 {
-                    candidateLocations.AddRange(Directory.GetFiles(Path.Combine(pluginsWorkDirPath), filter, SearchOption.AllDirectories));
+                    candidateLocations.AddRange(Directory.GetFiles(pluginsWorkDirPath, filter, SearchOption.AllDirectories));
                 }
             }
 
             foreach (var filter in new[] { "*.tool.dll" })
             {
-                candidateLocations.AddRange(Directory.GetFiles(Path.Combine(path), filter));
+                candidateLocations.AddRange(Directory.GetFiles(path, filter));
             }
         }
 

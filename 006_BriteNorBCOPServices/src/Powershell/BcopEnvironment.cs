@@ -1,4 +1,5 @@
 using System;
+using System.Management.Automation.Runspaces;
 using System.Reflection;
 using BriteNor.BCOP.Models;
 using BriteNor.Reflection;
@@ -15,10 +16,10 @@ namespace BriteNor.BCOP.Services.Powershell
         /// Builds a new array on every read, so each runspace gets its own entries; an unknown
         /// process path becomes an empty string.
         /// </summary>
-        public static System.Management.Automation.Runspaces.SessionStateVariableEntry[] BcopEnvironmentVariables => new[]
+        public static SessionStateVariableEntry[] BcopEnvironmentVariables => new[]
         {
-            new System.Management.Automation.Runspaces.SessionStateVariableEntry("BCOP_AGENT_PATH", Environment.ProcessPath ?? "", "Full path to BCOP Management Agent"),
-            new System.Management.Automation.Runspaces.SessionStateVariableEntry("BCOP_AGENT_VERSION", new AssemblyQuickInfo(Assembly.GetEntryAssembly()).InfoVersion, "BCOP Management Agent version"),
+            new SessionStateVariableEntry("BCOP_AGENT_PATH", Environment.ProcessPath ?? "", "Full path to BCOP Management Agent"),
+            new SessionStateVariableEntry("BCOP_AGENT_VERSION", new AssemblyQuickInfo(Assembly.GetEntryAssembly()).InfoVersion, "BCOP Management Agent version"),
         };
     }
 }

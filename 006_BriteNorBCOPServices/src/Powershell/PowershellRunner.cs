@@ -206,9 +206,9 @@ namespace BriteNor.BCOP.Services.Powershell
 			{
 				var logEntries = new LogEntries();
 				if (managementApiServicesDisabled)
-					logEntries.AddInfo($"Management API Services still disabled. Assuming a single default tenant.", service.InstanceName);
+					logEntries.AddInfo("Management API Services still disabled. Assuming a single default tenant.", service.InstanceName);
 				else
-					logEntries.AddWarning(ex, $"Management API Services seem to be disabled/unusable unexpectedly. Assuming a single default tenant.", service.InstanceName);
+					logEntries.AddWarning(ex, "Management API Services seem to be disabled/unusable unexpectedly. Assuming a single default tenant.", service.InstanceName);
 				tenants.Add(new Tenant() { Id = "default", DisplayName = "", State = NavTenantState.Active, EnvironmentName = "", EnvironmentType = "Production" });
 				return tenants.Wrap(logEntries);
 			}
@@ -233,7 +233,7 @@ namespace BriteNor.BCOP.Services.Powershell
 				// this is apparently still needed for the Bridge Strategy
 				script += " | Foreach-Object { if ($_.AppId.PSObject.TypeNames[0].StartsWith('Deserialized')) { $_.AppId = [System.Guid]\"$($_.AppId)\" }; $_ }";
 				logger.LogDebug("About to retrieve the list of published extensions for instance {ServerInstance}. This will probably take some time as we're using the compatiblity cmdlets.", service.InstanceName);
-				Log.AddTrace($"About to retrieve the list of published extensions. This will probably take some time as we're using the compatiblity cmdlets.", service.InstanceName);
+				Log.AddTrace("About to retrieve the list of published extensions. This will probably take some time as we're using the compatiblity cmdlets.", service.InstanceName);
 			}
 
 			// Each app is queried again with -TenantSpecificProperties so that install and sync

@@ -168,7 +168,6 @@ namespace BriteNor.BCOP.Services.Powershell
 		public async Task<PowershellResult> RunScriptAsync(string scriptBlock)
 		{
 			PowershellResult? result = null;
-			PowershellResult localResult;
 
 			// For standard way, local execution
 			if (!UseRemoting)
@@ -222,9 +221,7 @@ namespace BriteNor.BCOP.Services.Powershell
 			} while (retry);
 			powershell.Dispose();
 
-			localResult = PowershellResult.FromPowershellResult(result, logEntries);
-
-			return localResult;
+			return PowershellResult.FromPowershellResult(result, logEntries);
 		}
 
 		/// <summary>
@@ -255,7 +252,6 @@ namespace BriteNor.BCOP.Services.Powershell
 				if (error == null)
 					return;
 
-				var command = scriptBlock;
 				var exception = error.Exception;
 				var invocation = error.InvocationInfo?.MyCommand?.ToString() ?? string.Empty;
 				if (invocation != string.Empty)
@@ -270,7 +266,7 @@ namespace BriteNor.BCOP.Services.Powershell
 
 				exception = exception.UnwrapBuggedBridgeOutput();
 
-				localLogger.LogDebug("Error output in Powershell execution: [{LineNo}] {ExceptionMessage}{InvocationInfo}\r\nCommand: {Command}", errors, exception.Message, invocation, command);
+				localLogger.LogDebug("Error output in Powershell execution: [{LineNo}] {ExceptionMessage}{InvocationInfo}\r\nCommand: {Command}", errors, exception.Message, invocation, scriptBlock);
 				throw exception;
 			};
 

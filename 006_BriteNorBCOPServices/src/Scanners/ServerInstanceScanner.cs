@@ -4,7 +4,6 @@ using BriteNor.BCOP.Models;
 using BriteNor.BCOP.Services.Extensions;
 using BriteNor.BCOP.Services.Plugins;
 using BriteNor.BCOP.Services.Powershell;
-using Markdig.Helpers;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
@@ -129,7 +128,7 @@ namespace BriteNor.BCOP.Services.Scanners
                     // characters".
                     if (!IsValidInstanceName(serverInstanceService.InstanceName, out char[] invalidChars))
                     {
-                        var controllableInvalidChars = invalidChars.Where(singleChar => !singleChar.IsControl()).ToArray();
+                        var controllableInvalidChars = invalidChars.Where(singleChar => !char.IsControl(singleChar)).ToArray();
                         string logMessage = $"Instance name contains invalid characters which the admin modules can not handle. Scanning aborted. Invalid characters found: '{new string(controllableInvalidChars)}'";
                         if (controllableInvalidChars.Length < invalidChars.Length)
                             logMessage += " (amongst other, unprintable characters)";
@@ -218,22 +217,22 @@ namespace BriteNor.BCOP.Services.Scanners
                 new() {
                     Description = "tenants",
                     ShouldRunPredicate = runner => runner.PlatformVersion >= new Version(10, 0),
-                    Action = async (runner, ex) => tenants = (await runner.GetTenants(serverInstanceService, ex.ManagementApiServicesDisabled)).Unwrap(logEntries)
+                    Action = async (runner, context) => tenants = (await runner.GetTenants(serverInstanceService, context.ManagementApiServicesDisabled)).Unwrap(logEntries)
                 },
             };
             var scanStepsNeedingValidLicense = new List<ServerInstanceScanStep>(3) {
                 new() {
                     Description = "server license",
-                    Action = async (runner, pm) => serverLicense = (await runner.GetServerLicense(serverInstanceService)).Unwrap(logEntries)
+                    Action = async (runner, _) => serverLicense = (await runner.GetServerLicense(serverInstanceService)).Unwrap(logEntries)
                 },
                 new() {
                     Description = "published extensions",
                     ShouldRunPredicate = runner => runner.PlatformVersion >= new Version(11, 0),
-                    Action = async (runner, pn) => extensions = (await runner.GetPublishedExtensions(serverInstanceService, tenants)).Unwrap(logEntries)
+                    Action = async (runner, _) => extensions = (await runner.GetPublishedExtensions(serverInstanceService, tenants)).Unwrap(logEntries)
                 },
                 new() {
                     Description = "scanner extension data",
-                    Action = async (runner, po) => scannerExtensionData = await GetScannerExtensionData(serverInstanceService, runner, logEntries)
+                    Action = async (runner, _) => scannerExtensionData = await GetScannerExtensionData(serverInstanceService, runner, logEntries)
                 },
             };
 
@@ -461,12 +460,12 @@ namespace BriteNor.BCOP.Services.Scanners
             var query = "SELECT * FROM Win32_Service";
             using var searcher = new System.Management.ManagementObjectSearcher(query);
             using var collection = searcher.Get();
-            foreach (var service2 in collection)
+            foreach (var wmiService in collection)
             {
-                using (service2)
+                using (wmiService)
                 {
-                    if ((service2["Name"] as string) == service.ServiceName)
-                        return (service2["PathName"] as string) ?? "";
+                    if ((wmiService["Name"] as string) == service.ServiceName)
+                        return (wmiService["PathName"] as string) ?? "";
                 }
             }
             return string.Empty;

@@ -1,5 +1,4 @@
 using BriteNor.BCOP.Services.Extensions;
-using BriteNor.BCOP.Services.WindowsServices;
 using Microsoft.Extensions.Logging;
 using Microsoft.PowerShell;
 using System;

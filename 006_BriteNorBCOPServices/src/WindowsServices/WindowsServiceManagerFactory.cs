@@ -1,4 +1,3 @@
-using BriteNor.BCOP.Services.WindowsServices;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Management;

@@ -1,4 +1,3 @@
-using Microsoft.Extensions.DependencyInjection;
 using BriteNor.BCOP.Common.InfoProviders;
 using BriteNor.BCOP.Services.EventLogCollectors;
 using BriteNor.BCOP.Services.Jobs;

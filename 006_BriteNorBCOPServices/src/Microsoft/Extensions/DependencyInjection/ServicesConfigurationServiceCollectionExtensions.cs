@@ -9,7 +9,7 @@ public static class ServicesConfigurationServiceCollectionExtensions
     {
         // Options are bound from the "Plugins" section; a missing section leaves PluginOptions at
         // its defaults rather than failing.
-        services.AddOptions<PluginOptions>().Bind(configuration.GetSection("Plugins"));
+        services.AddOptions<PluginOptions>().Bind(configuration.GetSection(PluginOptions.ConfigurationSectionName));
 
         return services;
     }
