@@ -5,7 +5,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using System.Diagnostics;
 using System.Runtime.Versioning;
-using CallerType = BriteNor.BCOP.Update.CallerType;
 
 namespace BriteNor.BCOP.Services.Jobs;
 
@@ -45,18 +44,18 @@ public class UpdateAgentExecutor : IJobExecutor
     {
         _activeJob.EnsureJobWorkDirectory();
 
-        var (updatePackages, massUpdatePackage) = jobDetails.GetUpdatePackages();
+        var (updatePackages, updaterPackage) = jobDetails.GetUpdatePackages();
         if (updatePackages.Count == 0)
         {
             return "No update package information supplied by BCOP Management Server.";
         }
 
         // Shared across all extractions so the updater executable is handled by only one package,
-        // the mass-update package first when present.
+        // the updater package first when present.
         bool updaterHandled = false;
-        if (massUpdatePackage != null)
+        if (updaterPackage != null)
         {
-            ExtractPackage(massUpdatePackage, ref updaterHandled);
+            ExtractPackage(updaterPackage, ref updaterHandled);
         }
 
         foreach (var updatePackage in updatePackages)
@@ -70,7 +69,7 @@ public class UpdateAgentExecutor : IJobExecutor
 
         progressUpdateCallback($"Update package(s) extracted ({updatePackages.Count}). Starting updater executable.");
 
-        var tasks = ((FileUpdateTask[])[.. updatePackages]);
+        FileUpdateTask[] tasks = [.. updatePackages];
         var pid = RunUpdaterExecutable(tasks);
 
         // The host stops right after launch; the updater reports back over the named pipe given in
@@ -84,7 +83,7 @@ public class UpdateAgentExecutor : IJobExecutor
 
     private void ExtractPackage(UpdatePackage updatePackage, ref bool updaterHandled)
     {
-        var updatePackageExtractor = (UpdatePackageExtractor)ActivatorUtilities.CreateInstance(_serviceProvider, typeof(UpdatePackageExtractor), jobDetails, updatePackage);
+        var updatePackageExtractor = ActivatorUtilities.CreateInstance<UpdatePackageExtractor>(_serviceProvider, jobDetails, updatePackage);
         updatePackageExtractor.CleanExistingExtractionTargetFolder();
         updatePackageExtractor.ExtractZipFile();
         updatePackageExtractor.HandleUpdaterExecutable(ref updaterHandled);
@@ -131,7 +130,7 @@ public class UpdateAgentExecutor : IJobExecutor
                 CallerName = service.ServiceName,
                 RestartApp = true,
 
-                ReportPipeName = "bcop-agent-update-results",
+                ReportPipeName = JobAPI.UPDATE_REPORT_PIPE_NAME,
                 FileUpdateTasks = fileUpdateTasks,
             };
         }
@@ -149,7 +148,7 @@ public class UpdateAgentExecutor : IJobExecutor
                 CallerName = Process.GetCurrentProcess().MainModule?.FileName ?? "",
                 RestartApp = true,
 
-                ReportPipeName = "bcop-agent-update-results",
+                ReportPipeName = JobAPI.UPDATE_REPORT_PIPE_NAME,
                 FileUpdateTasks = fileUpdateTasks,
             };
         }
