@@ -57,7 +57,7 @@ public static class UpdateIPC
                 // treated as a start-up failure rather than a known error.
                 if (exceptionType == typeof(COMException))
                 {
-                    throw new TimeoutException($"The updater executable exited before requesting/retrieving instructions. This usually means the updater executable couldn't be started properly at all. A possible cause for this could a missing .NET runtime version.");
+                    throw new TimeoutException("The updater executable exited before requesting/retrieving instructions. This usually means the updater executable couldn't be started properly at all. A possible cause for this could a missing .NET runtime version.");
                 }
                 else
                 {
@@ -115,7 +115,7 @@ public static class UpdateIPC
         return controller;
     }
 
-    public static T ReadDto<T>(string pipeName, int pipeTimeout = 1000*15) where T : new()
+    public static T ReadDto<T>(string pipeName, int pipeTimeout = PIPE_TIMEOUT) where T : new()
     {
         // Create a named pipe client
         using (NamedPipeClientStream pipeClient = new(".", pipeName, PipeDirection.In, PipeOptions.Asynchronous))
