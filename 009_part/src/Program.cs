@@ -9,7 +9,7 @@ internal class Program
     private const int MAX_FILE_COPY_RETRIES = 3;
     private const int SLEEP_BEFORE_FILE_COPY_RETRY = 1000;
     private const int MAX_CALLER_RESTART_RETRIES = 20;
-    private const int RETRY_EXPONENTIAL_BACK_OFF_MULTIPLIER = 6;
+    private const int RETRY_BACK_OFF_MULTIPLIER = 6;
 
     // Each migration pairs a ShouldRun guard with the MigrationCode that changes the parsed
     // appsettings.json. It only applies to tasks whose PackageIdentifier matches
@@ -53,8 +53,7 @@ internal class Program
             {
                 throw new ArgumentException("Not enough arguments provided. Please provide <pipe name> as argument.");
             }
-            // 15000 is passed to ReadDto along with the pipe name.
-            var dto = UpdateIPC.ReadDto<UpdateDTO>(args[0], 15000);
+            var dto = UpdateIPC.ReadDto<UpdateDTO>(args[0]);
             Log("Update task details received via pipe.");
             WaitForCallerReady(args[0]);
 
@@ -70,7 +69,7 @@ internal class Program
                     Log($"Update task \"{fileUpdateTask.Description}\" started.");
                     var filesCopied = CopyDirectory(fileUpdateTask.SourcePath, fileUpdateTask.TargetPath);
                     taskResultMessage += $" {filesCopied} files copied.";
-                    Log($"{taskResultMessage}");
+                    Log(taskResultMessage);
                     // Migrations run against the settings file that was just copied to the target,
                     // so they update the copied file.
                     if (MigrateSettings(fileUpdateTask.PackageIdentifier, Path.Combine(fileUpdateTask.TargetPath, "appsettings.json"), SettingsMigrations))
@@ -317,10 +316,10 @@ internal class Program
                     throw;
                 }
                 retryCount += 1;
-                var waitForSeconds = RETRY_EXPONENTIAL_BACK_OFF_MULTIPLIER * retryCount;
+                var waitForSeconds = RETRY_BACK_OFF_MULTIPLIER * retryCount;
                 Log($"WARNING: {e.Message} Retrying ({retryCount} / {MAX_CALLER_RESTART_RETRIES}). Sleep for {waitForSeconds} seconds first.");
                 Thread.Sleep(waitForSeconds * 1000);
-                Log($"         Retrying now.");
+                Log("         Retrying now.");
                 continue;
             }
             catch (Exception e)
