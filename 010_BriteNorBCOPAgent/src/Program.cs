@@ -26,7 +26,7 @@ public static class Program
             {
                 // The default command is the long-running agent; the service name comes from the
                 // agent info provider, so install, start and stop must resolve the same name.
-                var hostBuilder = Host.CreateDefaultBuilder(args)
+                var host = Host.CreateDefaultBuilder(args)
                     .AddSharedHostSettings()
                     .UseWindowsService(options =>
                     {
@@ -44,14 +44,12 @@ public static class Program
                     })
                     .Build();
 
-                var lifetime = hostBuilder.Services
+                var lifetime = host.Services
                     .GetRequiredService<IHostApplicationLifetime>();
-
-                var tokenToCancel = lifetime.ApplicationStopped;
 
                 // Runs once the host has fully stopped; a zero exit code means a normal shutdown
                 // and leaves the command's exit code untouched.
-                tokenToCancel.Register(() =>
+                lifetime.ApplicationStopped.Register(() =>
                 {
                     var exitCode = Environment.ExitCode;
                     if (exitCode == 0)
@@ -63,7 +61,7 @@ public static class Program
 
                     // Hack to propagate exit code when running as Windows Service
                     if (OperatingSystem.IsWindows() &&
-                        hostBuilder.Services.GetService<IHostLifetime>() is Microsoft.Extensions.Hosting.WindowsServices.WindowsServiceLifetime windowsServiceLifetime)
+                        host.Services.GetService<IHostLifetime>() is Microsoft.Extensions.Hosting.WindowsServices.WindowsServiceLifetime windowsServiceLifetime)
                     {
                         // Under the service manager the process exit code alone is not reported,
                         // so it is set on the service lifetime as well.
@@ -74,7 +72,7 @@ public static class Program
                     }
                 });
 
-                await hostBuilder.RunAsync();
+                await host.RunAsync();
             })
         };
 

@@ -38,7 +38,7 @@ public class CheckConnectionWorker : BackgroundService
             return;
         }
 
-        await (CheckConnection(stoppingToken));
+        await CheckConnection(stoppingToken);
 
         _hostApplicationLifetime.StopApplication();
     }

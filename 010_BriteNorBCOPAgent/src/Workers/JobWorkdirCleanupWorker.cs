@@ -5,7 +5,7 @@ namespace BriteNor.BCOP.Agent.Workers;
 
 /// <summary>
 /// Removes the updater executable once at startup, then every 30 minutes deletes job folders under
-/// _work/&lt;company&gt;/&lt;job&gt; created more than 14 days ago.
+/// _work/&lt;job type&gt;/&lt;job&gt; created more than 14 days ago.
 /// </summary>
 public class JobWorkdirCleanupWorker : BackgroundService
 {
@@ -98,9 +98,9 @@ public class JobWorkdirCleanupWorker : BackgroundService
 
         // For example, a pass run at 12:00 UTC on day 15 removes jobs created before 12:00 UTC on
         // day 1.
-        var tresholdDateTime = DateTime.UtcNow.AddDays(-14);
+        var thresholdDateTime = DateTime.UtcNow.AddDays(-14);
         _logger.LogInformation("Cleanup job work directories - Remove everything created before {TresholdDatetimeUtc}",
-            tresholdDateTime.ToString("u"));
+            thresholdDateTime.ToString("u"));
 
         try
         {
@@ -111,16 +111,16 @@ public class JobWorkdirCleanupWorker : BackgroundService
                 return;
             }
 
-            var companyDirectories = Directory.GetDirectories(WorkDirectory);
-            foreach (var companyDirectory in companyDirectories)
+            var jobTypeDirectories = Directory.GetDirectories(WorkDirectory);
+            foreach (var jobTypeDirectory in jobTypeDirectories)
             {
-                var jobDirectories = Directory.GetDirectories(companyDirectory);
+                var jobDirectories = Directory.GetDirectories(jobTypeDirectory);
                 foreach (var jobDirectory in jobDirectories)
                 {
                     var dirInfo = new DirectoryInfo(jobDirectory);
                     // Uses the creation time, not the last write time, so a job still in use is
                     // removed once it reaches 14 days old.
-                    if (dirInfo.CreationTimeUtc >= tresholdDateTime)
+                    if (dirInfo.CreationTimeUtc >= thresholdDateTime)
                     {
                         continue;
                     }

@@ -266,13 +266,12 @@ public class RegistrationWorker : BackgroundService
         }
         
         // collect results from an agent update operation in IPC
-        var ipcName = "bcop-agent-update-results";
         ReportDTO? updateJobResult;
         try
         {
             // This waits at most 1000 ms. A TimeoutException is the normal case when the agent did
             // not just restart after an update.
-            updateJobResult = UpdateIPC.ReadDto<ReportDTO>(ipcName, 1 * 1000 /* we should have some results immediately */);
+            updateJobResult = UpdateIPC.ReadDto<ReportDTO>(JobAPI.UPDATE_REPORT_PIPE_NAME, SEC /* we should have some results immediately */);
         }
         catch (TimeoutException)
         {
@@ -322,7 +321,7 @@ public class RegistrationWorker : BackgroundService
                 
                 // add to log entries
                 logEntries.Add(new LogEntry(
-                    result.ResultIsError ? Microsoft.Extensions.Logging.LogLevel.Error : Microsoft.Extensions.Logging.LogLevel.Information,
+                    result.ResultIsError ? LogLevel.Error : LogLevel.Information,
                     result.TaskDescription + ": " + result.ResultMessage,
                     result.TaskPackageIdentifier) 
                 {
@@ -332,7 +331,7 @@ public class RegistrationWorker : BackgroundService
             
             // summary message of the operation reported back to the server
             logEntries.Add(new LogEntry(
-                resultIsError ? Microsoft.Extensions.Logging.LogLevel.Warning : Microsoft.Extensions.Logging.LogLevel.Information,
+                resultIsError ? LogLevel.Warning : LogLevel.Information,
                 $"JobResults - Update-{updateJobResult.JobReferenceNo}: {jobResultSummaryMessage} [ {agentBuild} ]",
                 null)
             );
@@ -366,7 +365,7 @@ public class RegistrationWorker : BackgroundService
                     
                     ResultType = resultIsError ? JobResultType.Error : JobResultType.Success,
                     Message = jobResultSummaryMessage + "\n\n" 
-                              + string.Join('\n', jobExecutionSummaryLines.ToArray())
+                              + string.Join('\n', jobExecutionSummaryLines)
                               + "\n\n- " + agentBuild,
         
                     LogEntries = logEntries,
@@ -441,7 +440,7 @@ public class RegistrationWorker : BackgroundService
     /// server may already be gone during shutdown. callerName is filled in automatically with the
     /// calling method's name and is used in that warning.
     /// </summary>
-    void ReportAgentStateChange(Action serverCommunicationAction, string stateTransitionDescription, [System.Runtime.CompilerServices.CallerMemberName] string callerName = "ReportAgentStateChange")
+    void ReportAgentStateChange(Action serverCommunicationAction, string stateTransitionDescription, [System.Runtime.CompilerServices.CallerMemberName] string callerName = nameof(ReportAgentStateChange))
     {
         try
         {

@@ -37,7 +37,7 @@ public class ServiceInstallWorker : BackgroundService
         this.managerFactory = managerFactory;
     }
 
-    protected override async System.Threading.Tasks.Task ExecuteAsync(CancellationToken stoppingToken)
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         if (stoppingToken.IsCancellationRequested)
         {
@@ -56,7 +56,7 @@ public class ServiceInstallWorker : BackgroundService
     /// <summary>
     /// Install the Windows service via PowerShell.
     /// </summary>
-    private async System.Threading.Tasks.Task InstallService()
+    private async Task InstallService()
     {
         try
         {
@@ -69,7 +69,7 @@ public class ServiceInstallWorker : BackgroundService
                 agentInfo.Copyright
             );
             
-            var scriptFile = await manager.Install(
+            var installed = await manager.Install(
                 agentInfo.AssemblyLocation, 
                 agentInfo.Product + " Agent",
                 WindowsServiceManager.StartupType.Automatic,
@@ -77,7 +77,7 @@ public class ServiceInstallWorker : BackgroundService
 
             // The success message is logged only when Install returns true. A false result is
             // neither logged nor treated as an error.
-            if (scriptFile)
+            if (installed)
             {
                 logger.LogInformation("Service successfully installed.");
             }

@@ -35,7 +35,7 @@ public class ServiceStartWorker : BackgroundService
         this.managerFactory = managerFactory;
     }
 
-    protected override async System.Threading.Tasks.Task ExecuteAsync(CancellationToken stoppingToken)
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         if (stoppingToken.IsCancellationRequested)
         {
@@ -54,7 +54,7 @@ public class ServiceStartWorker : BackgroundService
     /// <summary>
     /// Start the Windows service via PowerShell.
     /// </summary>
-    private async System.Threading.Tasks.Task StartService(CancellationToken cancellationToken)
+    private async Task StartService(CancellationToken cancellationToken)
     {
         try
         {

@@ -37,7 +37,7 @@ public class ServiceStopWorker : BackgroundService
         this.managerFactory = managerFactory;
     }
 
-    protected override async System.Threading.Tasks.Task ExecuteAsync(CancellationToken stoppingToken)
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         if (stoppingToken.IsCancellationRequested)
         {
@@ -56,7 +56,7 @@ public class ServiceStopWorker : BackgroundService
     /// <summary>
     /// Stop the Windows service via PowerShell.
     /// </summary>
-    private async System.Threading.Tasks.Task StopService(CancellationToken cancellationToken)
+    private async Task StopService(CancellationToken cancellationToken)
     {
         try
         {

@@ -89,12 +89,12 @@ namespace BriteNor.BCOP.Agent.Workers
 
                         // Sleeps only until the earliest deadline. An empty task list gives null
                         // here, and the loop then spins without waiting.
-                        var listedDeadline = tasks.MinBy(task => task.NextDeadline);
-                        if (listedDeadline != null)
+                        var nextDueTask = tasks.MinBy(task => task.NextDeadline);
+                        if (nextDueTask != null)
                         {
-                            logger.LogInformation("Scheduling for next deadline at {DeadlineLocal:yyyy'-'MM'-'dd' 'HH':'mm':'sszzz} ({DeadlineUtc:yyyy'-'MM'-'dd' 'HH':'mm':'sszzz}) [{description}]", listedDeadline.NextDeadline.ToLocalTime(), listedDeadline.NextDeadline.ToUniversalTime(), listedDeadline.Description);
+                            logger.LogInformation("Scheduling for next deadline at {DeadlineLocal:yyyy'-'MM'-'dd' 'HH':'mm':'sszzz} ({DeadlineUtc:yyyy'-'MM'-'dd' 'HH':'mm':'sszzz}) [{description}]", nextDueTask.NextDeadline.ToLocalTime(), nextDueTask.NextDeadline.ToUniversalTime(), nextDueTask.Description);
 
-                            await Delay.ForDeadline(listedDeadline.NextDeadline, stoppingToken);
+                            await Delay.ForDeadline(nextDueTask.NextDeadline, stoppingToken);
                         }
                     }
                 }
