@@ -49,14 +49,14 @@ namespace BriteNor.BCOP.Services.Scanners
                 string assemblyName = assembly.GetName().Name ?? plugin.Name;
                 // GetTypes throws if any type fails to load, and the outer catch then drops every
                 // extension of this assembly.
-                Type[] scannerExtensionSeekingTypes = assembly.GetTypes()
+                Type[] scannerExtensionTypes = assembly.GetTypes()
                     // Only look for types implementing the scanner extension interface
                     .Where(testType => testType.GetInterfaces().Contains(typeof(IScannerExtension)))
                     // Take only those types that are not abstract
                     .Where(testType => !testType.IsAbstract)
                     .ToArray();
 
-                foreach (Type foundScannerExtensionType in scannerExtensionSeekingTypes)
+                foreach (Type foundScannerExtensionType in scannerExtensionTypes)
                 {
                     try
                     {
