@@ -17,7 +17,7 @@ public class UpdaterRunTests : IDisposable
     public void Updater_copies_the_tasks_migrates_the_settings_and_restarts_the_caller()
     {
         var updaterDirectory = Path.Combine(root, "updater");
-        AgentRun.CopyDirectory(AgentRun.BuildOutput("009_part"), updaterDirectory);
+        AgentRun.CopyDirectory(AgentRun.BuildOutput("updater"), updaterDirectory);
 
         var agentSource = Directory.CreateDirectory(Path.Combine(root, ".update-bcopagent")).FullName;
         File.WriteAllText(Path.Combine(agentSource, "appsettings.json"),
