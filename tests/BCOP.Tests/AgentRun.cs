@@ -26,7 +26,7 @@ internal sealed class AgentRun : IDisposable
     {
         Root = Directory.CreateTempSubdirectory("bcop-agent-").FullName;
         AgentDirectory = Path.Combine(Root, "agent");
-        CopyDirectory(BuildOutput("010_BriteNorBCOPAgent"), AgentDirectory);
+        CopyDirectory(BuildOutput("BCOPAgent"), AgentDirectory);
 
         var serverDirectory = Directory.CreateDirectory(Path.Combine(Root, "server")).FullName;
         File.WriteAllText(Path.Combine(serverDirectory, "jobs.json"), jobsJson);
