@@ -49,8 +49,8 @@ namespace BriteNor.BCOP.Services.Powershell
     {
         /// <summary>
         /// Reserves a PowershellRunner for use, creating a new PowershellRunner if necessary. 
-        /// Powershell initialization is expensive because Powershell Core ships as a grand opera of original code, and references
-        /// enough DLLs to make task startup, copying to memory, and garbage collection overheads is very noticeable. Worse for us,
+        /// Powershell initialization is expensive because Powershell Core references enough DLLs to make task startup, copying
+        /// to memory, and garbage collection overheads very noticeable. Worse for us,
         /// if we want to run multiple tasks concurrently, we need multiple separate clients running per thread, so this doesn't scale at all
         /// unless we reuse instances of Powershell, as implemented by this pool. 
         /// </summary>
